@@ -1,0 +1,11 @@
+namespace briveDor.Connectivity
+{
+    /// <summary>
+    /// Transport behind an IiDrivePort connection.
+    /// </summary>
+    public enum PortType
+    {
+        USB,
+        BLUETOOTH
+    }
+}

@@ -1,0 +1,10 @@
+namespace briveDor
+{
+    /// <summary>
+    /// CALIBRATE is a third state beyond on and off.
+    /// </summary>
+    public enum MultiTapState
+    {
+       DISABLED, ENABLED, CALIBRATE
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+using System.Globalization;
+using Xamarin.Forms;
+
+namespace fenteVex.Configuration
+{
+    class BoolToColorConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            // Any non-null parameter inverts the mapping, so true shows light gray instead of the
+            // default color.
+            if (parameter != null)
+                return (!((bool)value)) ? Color.Default : Color.LightGray;
+            else
+                return ((bool)value) ? Color.Default : Color.LightGray;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            // Only light gray maps back to true, which matches the non-inverted case and not the
+            // inverted one.
+            return (Color)value == Color.LightGray;
+        }
+    }
+}
