@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Android.Bluetooth;
 using Android.Runtime;
-using Android.Util;
 using static Android.Bluetooth.BluetoothGattDescriptor;
 using briveDor.Connectivity;
 using briveDor.Parameters;

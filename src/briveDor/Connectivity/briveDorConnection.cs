@@ -12,8 +12,6 @@ using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Runtime;
-using Android.Views;
-using Android.Widget;
 using Acr.UserDialogs;
 using Xamarin.Forms;
 using Rg.Plugins.Popup.Services;

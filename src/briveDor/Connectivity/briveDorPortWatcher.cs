@@ -8,8 +8,6 @@ using Android.Runtime;
 using Android;
 using Android.App;
 using Android.Content;
-using Android.Views;
-using Android.Widget;
 using Java.Util;
 using System.Linq;
 using Xamarin.Forms;

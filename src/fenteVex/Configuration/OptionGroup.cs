@@ -13,7 +13,7 @@ namespace fenteVex.Configuration
     {
         public string Name { get; private set; }
 
-        public OptionGroup(string name, IEnumerable<BaseViewCellModel> items)
+        public OptionGroup(string name, IEnumerable<BaseViewCellModel> items = null)
         {
             Name = name;
 

@@ -5,22 +5,16 @@ using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.Runtime;
-using Android.Views;
-using Android.Widget;
 using Android.OS;
 
 using fenteVex;
-using fenteVex.Services;
-using fenteVex.MessagesCenter.Messages;
 
 using Xamarin.Forms;
 using Acr.UserDialogs;
 
 using Rg.Plugins.Popup;
 
-using Xamarin.RangeSlider.Forms.Droid;
 
-using Android.Provider;
 
 namespace fenteVex.Droid
 {

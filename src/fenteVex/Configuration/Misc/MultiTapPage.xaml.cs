@@ -10,7 +10,6 @@ using briveDor.Connectivity;
 using Acr.UserDialogs;
 using Xamarin.RangeSlider.Forms;
 
-using Rg.Plugins.Popup.Extensions;
 
 namespace fenteVex.Configuration.Misc
 {

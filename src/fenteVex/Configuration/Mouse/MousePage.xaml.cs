@@ -75,7 +75,7 @@ namespace fenteVex.Configuration.Mouse
                 // Re-load mouse assignments
                 mouseAssignments = await device.GetMouseAssignments();
 
-                for (int i = (int)MouseAssignment.Cursor_X; i < Enum.GetValues(typeof(MouseAssignment)).Length; i++)
+                for (int i = (int)MouseAssignment.MUPDOWN; i < Enum.GetValues(typeof(MouseAssignment)).Length; i++)
                 {
                     Channel? ch = mouseAssignments.IndexOfAssignment((MouseAssignment)i);
                     // Channels are shown 1-based, so channel 0 is displayed as "1".
@@ -122,7 +122,7 @@ namespace fenteVex.Configuration.Mouse
 
                 channelIndices = new int[mouseAssignments.Length];
 
-                for (int i = (int)MouseAssignment.Cursor_X; i < Enum.GetValues(typeof(MouseAssignment)).Length; i++)
+                for (int i = (int)MouseAssignment.MUPDOWN; i < Enum.GetValues(typeof(MouseAssignment)).Length; i++)
                 {
                     Channel? idx;
 
