@@ -380,11 +380,11 @@ namespace fenteVex
                             UserDialogs.Instance.Alert((string)Application.Current.Resources["dad_unknown"], (string)Application.Current.Resources["dad_error"]);
                         else if (accessLevelTask.Result > 0)
                         {
-                            CompleteLoginToDAD();
-
                             CrossSettings.Current.AddOrUpdateValue("UserName", obj.Value.UserName);
                             CrossSettings.Current.AddOrUpdateValue("Password", hashedPassword);
                             CrossSettings.Current.AddOrUpdateValue("Date", DateTime.Now.Ticks);
+
+                            CompleteLoginToDAD();
                         }
                         else if (accessLevelTask.Result == 0)
                             UserDialogs.Instance.Alert((string)Application.Current.Resources["dad_no_access"], (string)Application.Current.Resources["dad_error"]);

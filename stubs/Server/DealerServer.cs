@@ -62,12 +62,13 @@ namespace Stubs.Server
         }
 
         /// <summary>
-        /// Makes a fresh self-signed certificate for both host names, listens on 127.0.0.1:2424 and
-        /// then writes the certificate (PEM, no key) to certPemPath.
+        /// Makes a self-signed certificate for both host names (once: a restart keeps it, so clients
+        /// that trust it go on trusting it), listens on 127.0.0.1:2424 and then writes the certificate
+        /// (PEM, no key) to certPemPath.
         /// </summary>
         public void Start(string certPemPath)
         {
-            certificate = CreateCertificate();
+            certificate ??= CreateCertificate();
             stop = new CancellationTokenSource();
             listener = new TcpListener(IPAddress.Loopback, Port);
             listener.Start();

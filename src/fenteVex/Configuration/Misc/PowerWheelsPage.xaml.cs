@@ -163,6 +163,7 @@ namespace fenteVex.Configuration.Misc
                     LowerValue = 0,
                     HideLowerThumb = true
                 };
+                miscOptions.Add(tetherView);
                 miscOptions.Add(speedView);
 
                 // briveDor output protocol section
