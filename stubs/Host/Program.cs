@@ -62,7 +62,7 @@ namespace Host
         /// <summary>
         /// Runs one command; returns a message for the user, or null.
         /// </summary>
-        private static string Run(string line)
+        public static string Run(string line)
         {
             string[] words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
             string command = words[0];
@@ -181,7 +181,7 @@ namespace Host
             return null;
         }
 
-        private static void Settle()
+        public static void Settle()
         {
             UiThread.WaitIdle(TimeSpan.FromMilliseconds(300), TimeSpan.FromSeconds(3));
         }
