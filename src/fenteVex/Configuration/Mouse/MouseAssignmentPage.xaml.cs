@@ -205,7 +205,7 @@ namespace fenteVex.Configuration.Mouse
                 if (await UserDialogs.Instance.ConfirmAsync(config))
                 {
                     // de-assign whatever channel had this assignment
-                    for (int i = 0; i < 5; i++)
+                    for (int i = 0; i < tempAssignments.Length; i++)
                     {
                         if (tempAssignments[i] == assignment)
                         {
@@ -225,7 +225,7 @@ namespace fenteVex.Configuration.Mouse
             else
             {
                 // de-assign whatever channel had this assignment
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < tempAssignments.Length; i++)
                 {
                     if (tempAssignments[i] == assignment)
                     {
