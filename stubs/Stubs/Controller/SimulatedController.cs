@@ -66,6 +66,12 @@ namespace Stubs
         /// </summary>
         public int CorruptBlock { get; set; } = -1;
 
+        /// <summary>
+        /// Test knob: false leaves the VECTOR characteristic out of the service, as on a controller
+        /// without it. Read when the app discovers the services.
+        /// </summary>
+        public bool OffersChairVector { get; set; } = true;
+
         private SimulatedController(Dictionary<string, string> defaults)
         {
             this.defaults = defaults;
@@ -158,7 +164,7 @@ namespace Stubs
 
         BluetoothDevice IGattPeripheral.Device { get { return device; } }
         UUID IGattPeripheral.Service { get { return SERVICE; } }
-        UUID[] IGattPeripheral.Characteristics { get { return new[] { RX, TX, MOUSE, VECTOR }; } }
+        UUID[] IGattPeripheral.Characteristics { get { return OffersChairVector ? new[] { RX, TX, MOUSE, VECTOR } : new[] { RX, TX, MOUSE }; } }
 
         void IGattPeripheral.Connected(BluetoothGatt link)
         {
