@@ -53,6 +53,10 @@ namespace fenteVex.Tests
             StartServer();
             Environment.SetEnvironmentVariable("FENTEVEX_SETTINGS", Path.Combine(Dir, Guid.NewGuid() + ".json"));
             UiThread.Start();
+            // The last test's controller goes first, so what its pages show about that comes before the
+            // dialogs are cleared.
+            SimulatedController.Current?.Stop();
+            Host.Program.Settle();
             UiThread.Invoke(() =>
             {
                 while (Dialogs.Top != null)
@@ -60,7 +64,6 @@ namespace fenteVex.Tests
                 while (PopupNavigation.Instance.PopupStack.Count > 0)
                     PopupNavigation.Instance.PopAsync();
             });
-            SimulatedController.Current?.Stop();
             SimulatedController controller = SimulatedController.Start(DataFile);
             BluetoothAdapter.DefaultAdapter.Enable();
             UiThread.Invoke(() => new fenteVex.Droid.MainActivity().PerformCreate(null));
