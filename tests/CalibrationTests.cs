@@ -13,17 +13,6 @@ namespace fenteVex.Tests
     {
         private const string Raw = "RAW,{0},{1},0,{2},DISCONNECTED,DISCONNECTED";
 
-        /// <summary>
-        /// Waits until the controller holds these fields for the set.
-        /// </summary>
-        private static void Expect(SimulatedController controller, string name, string fields, int seconds = 5)
-        {
-            var watch = Stopwatch.StartNew();
-            while (controller.Get(name) != fields && watch.Elapsed.TotalSeconds < seconds)
-                Thread.Sleep(20);
-            Assert.Equal(fields, controller.Get(name));
-        }
-
         private static SimulatedController Open(string row)
         {
             SimulatedController controller = TestApp.StartConfiguration();
@@ -51,8 +40,8 @@ namespace fenteVex.Tests
             TestApp.WaitFor("Calibration complete.", 15);
 
             TestApp.Do("press Finish");
-            Expect(controller, "PORTCONF1", "1,500,1821,2010,2196,3500");
-            Expect(controller, "PORTCONF2", "2,600,1820,1995,2170,3400");
+            TestApp.Expect(controller, "PORTCONF1", "1,500,1821,2010,2196,3500");
+            TestApp.Expect(controller, "PORTCONF2", "2,600,1820,1995,2170,3400");
             TestApp.WaitFor("11. Factory Reset");
         }
 
@@ -89,7 +78,7 @@ namespace fenteVex.Tests
             Thread.Sleep(1000);
             TestApp.Do("press Finish");
 
-            Expect(controller, "PORTCONF4", "4,1000,1875,2000,2125,3000");
+            TestApp.Expect(controller, "PORTCONF4", "4,1000,1875,2000,2125,3000");
             TestApp.WaitFor("11. Factory Reset");
             Assert.Equal("1,400,1800,2000,2200,3600", controller.Get("PORTCONF1"));
         }
@@ -100,7 +89,7 @@ namespace fenteVex.Tests
             SimulatedController controller = Open("tap 5");
             TestApp.WaitFor("[Begin]");
             TestApp.Do("press Begin");
-            Expect(controller, "MULTITAP", "300,150,CALIBRATE");
+            TestApp.Expect(controller, "MULTITAP", "300,150,CALIBRATE");
             TestApp.WaitFor("Multi-tap calibration succeeded.");
             Assert.Equal("300,150,ENABLED", controller.Get("MULTITAP"));
             TestApp.WaitFor("11. Factory Reset");
@@ -108,7 +97,7 @@ namespace fenteVex.Tests
             TestApp.Do("tap 5");
             TestApp.WaitFor("[Begin]");
             TestApp.Do("press Begin");
-            Expect(controller, "MULTITAP", "300,150,CALIBRATE");
+            TestApp.Expect(controller, "MULTITAP", "300,150,CALIBRATE");
             controller.Apply("MULTITAP,300,150,DISABLED");
             Assert.Contains("[Begin]", TestApp.WaitFor("Multi-tap calibration failed."));
         }
@@ -126,8 +115,8 @@ namespace fenteVex.Tests
             TestApp.WaitFor("The chair will drive itself in two circles.");
             TestApp.Do("yes");
             TestApp.WaitFor("Calibrating: the chair is driving two circles...");
-            Expect(controller, "MAPPED", "0,-10000,DISABLED,DISABLED", 9);
-            Expect(controller, "MAPPED", "-10000,-10000,DISABLED,DISABLED", 4);
+            TestApp.Expect(controller, "MAPPED", "0,-10000,DISABLED,DISABLED", 9);
+            TestApp.Expect(controller, "MAPPED", "-10000,-10000,DISABLED,DISABLED", 4);
             Assert.Equal("REMOTE", controller.Get("MODE"));
 
             TestApp.WaitFor("11. Factory Reset", 60);

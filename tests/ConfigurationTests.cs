@@ -14,17 +14,6 @@ namespace fenteVex.Tests
     {
         private const string Loaded = "<entry 1: \"i-Drive\">";
 
-        /// <summary>
-        /// Waits until the controller holds these fields for the set.
-        /// </summary>
-        private static void Expect(SimulatedController controller, string name, string fields)
-        {
-            var watch = Stopwatch.StartNew();
-            while (controller.Get(name) != fields && watch.Elapsed.TotalSeconds < 5)
-                Thread.Sleep(20);
-            Assert.Equal(fields, controller.Get(name));
-        }
-
         [Fact]
         public void MenuRowsAreEnabledByVoltageAssignmentsAndFirmware()
         {
@@ -62,7 +51,7 @@ namespace fenteVex.Tests
             TestApp.WaitFor("11. TTS");
 
             Assert.Contains("2. Forward", TestApp.Do("tap 2"));
-            Expect(controller, "ASSIGNMENT", "PROP_FR,PROP_LR,MODE,SIPNPUFF,FWD,SAFETYSW");
+            TestApp.Expect(controller, "ASSIGNMENT", "PROP_FR,PROP_LR,MODE,SIPNPUFF,FWD,SAFETYSW");
             Assert.Contains("2. Forward | ✔", TestApp.Screen());
 
             Assert.Contains("Illegal duplicate channel assignment ch3 and ch5", TestApp.Do("tap 6"));
@@ -84,7 +73,7 @@ namespace fenteVex.Tests
             TestApp.WaitFor("7. Channel 6");
 
             TestApp.Do("tap 6");
-            Expect(controller, "MASSIGNMENT", "MUPDOWN,MLEFTRIGHT,NONE,NONE,MCLICK,NONE");
+            TestApp.Expect(controller, "MASSIGNMENT", "MUPDOWN,MLEFTRIGHT,NONE,NONE,MCLICK,NONE");
 
             Assert.Contains("Channel 1 already has a mouse function", TestApp.Do("tap 2"));
             TestApp.Do("no");
@@ -92,7 +81,7 @@ namespace fenteVex.Tests
             Assert.Equal("MUPDOWN,MLEFTRIGHT,NONE,NONE,MCLICK,NONE", controller.Get("MASSIGNMENT"));
 
             TestApp.Do("tap 2", "yes");
-            Expect(controller, "MASSIGNMENT", "MCLICK,MLEFTRIGHT,NONE,NONE,NONE,NONE");
+            TestApp.Expect(controller, "MASSIGNMENT", "MCLICK,MLEFTRIGHT,NONE,NONE,NONE,NONE");
             string mouse = TestApp.Do("back");
             Assert.Contains("1. Up/Down | None", mouse);
             Assert.Contains("3. Click | Channel 1", mouse);
@@ -105,7 +94,7 @@ namespace fenteVex.Tests
             TestApp.WaitFor(Loaded);
 
             TestApp.Do("type 1 Wheelie");
-            Expect(controller, "NAME", "Wheelie");
+            TestApp.Expect(controller, "NAME", "Wheelie");
         }
 
         [Fact]
@@ -117,11 +106,11 @@ namespace fenteVex.Tests
             TestApp.WaitFor("Output Time");
 
             TestApp.Do("toggle 1");
-            Expect(controller, "MULTITAP", "300,150,DISABLED");
+            TestApp.Expect(controller, "MULTITAP", "300,150,DISABLED");
             TestApp.Do("slide 1 1.5");
-            Expect(controller, "MULTITAP", "1500,150,DISABLED");
+            TestApp.Expect(controller, "MULTITAP", "1500,150,DISABLED");
             TestApp.Do("slide 2 0.5");
-            Expect(controller, "MULTITAP", "1500,500,DISABLED");
+            TestApp.Expect(controller, "MULTITAP", "1500,500,DISABLED");
 
             TestApp.Do("back", "tap 8");
             string page = TestApp.WaitFor("Output Time");
@@ -139,22 +128,22 @@ namespace fenteVex.Tests
             TestApp.WaitFor("Sip/Puff Range");
 
             TestApp.Do("toggle 3");
-            Expect(controller, "BEEP", "DISABLED");
+            TestApp.Expect(controller, "BEEP", "DISABLED");
             TestApp.Do("type 1 8");
-            Expect(controller, "SIPNPUFF", "ENABLED,DISABLED,8000,300,1000,5000,3000,2500");
+            TestApp.Expect(controller, "SIPNPUFF", "ENABLED,DISABLED,8000,300,1000,5000,3000,2500");
             TestApp.Do("slide 1 0.5");
-            Expect(controller, "SIPNPUFF", "ENABLED,DISABLED,8000,500,1000,5000,3000,2500");
+            TestApp.Expect(controller, "SIPNPUFF", "ENABLED,DISABLED,8000,500,1000,5000,3000,2500");
             TestApp.Do("slide 3 0.25,0.75");
-            Expect(controller, "PORTCONF4", "4,1000,1750,2000,2250,3000");
+            TestApp.Expect(controller, "PORTCONF4", "4,1000,1750,2000,2250,3000");
 
             Assert.Contains("Latched or proportional drive must stay on.", TestApp.Do("toggle 1"));
             Assert.Contains("<switch 1: on>", TestApp.Do("ok"));
-            Expect(controller, "SIPNPUFF", "ENABLED,DISABLED,8000,500,1000,5000,3000,2500");
+            TestApp.Expect(controller, "SIPNPUFF", "ENABLED,DISABLED,8000,500,1000,5000,3000,2500");
 
             TestApp.Do("tap 5");
             TestApp.WaitFor("Turn Speed");
             TestApp.Do("slide 1 60");
-            Expect(controller, "SIPNPUFF", "ENABLED,DISABLED,8000,500,1000,6000,3000,2500");
+            TestApp.Expect(controller, "SIPNPUFF", "ENABLED,DISABLED,8000,500,1000,6000,3000,2500");
         }
 
         [Fact]
@@ -168,12 +157,12 @@ namespace fenteVex.Tests
             Assert.DoesNotContain("Wheel Chair", page);
 
             TestApp.Do("toggle 1");
-            Expect(controller, "TETHER", "ENABLED");
+            TestApp.Expect(controller, "TETHER", "ENABLED");
             TestApp.Do("slide 1 40");
-            Expect(controller, "SPEED", "4000");
+            TestApp.Expect(controller, "SPEED", "4000");
             Assert.Contains("Restart Required", TestApp.Do("tap 1"));
             Assert.Contains("1. Proportional | ✔", TestApp.Do("ok"));
-            Expect(controller, "OUTPUT", "PROP");
+            TestApp.Expect(controller, "OUTPUT", "PROP");
 
             TestApp.Do("back");
             controller.Apply("FWVER,4,5");

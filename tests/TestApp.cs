@@ -106,6 +106,17 @@ namespace fenteVex.Tests
         }
 
         /// <summary>
+        /// Waits until the controller holds these fields for the set.
+        /// </summary>
+        public static void Expect(SimulatedController controller, string name, string fields, int seconds = 5)
+        {
+            var watch = Stopwatch.StartNew();
+            while (controller.Get(name) != fields && watch.Elapsed.TotalSeconds < seconds)
+                Thread.Sleep(20);
+            Assert.Equal(fields, controller.Get(name));
+        }
+
+        /// <summary>
         /// Connects the simulated controller from the main menu; the app then asks for the dealer log-in.
         /// </summary>
         public static void Connect()
