@@ -53,7 +53,15 @@ namespace fenteVex.Tests
             TestApp.WaitFor("[Begin]");
             TestApp.Do("press Begin");
 
-            string screen = TestApp.WaitFor("Calibration failed for:", 20);
+            // The failure shows straight after the centre step, before the joystick is asked forward.
+            var watch = Stopwatch.StartNew();
+            string screen;
+            while (!(screen = TestApp.Screen()).Contains("Calibration failed for:"))
+            {
+                Assert.DoesNotContain("fully forward", screen);
+                Assert.True(watch.Elapsed.TotalSeconds < 10, screen);
+                Thread.Sleep(100);
+            }
             Assert.Contains("Proportional Forward/Reverse", screen);
             Assert.DoesNotContain("Proportional Left/Right", screen);
             Assert.Contains("[Begin]", screen);

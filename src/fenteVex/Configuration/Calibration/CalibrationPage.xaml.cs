@@ -571,18 +571,19 @@ namespace fenteVex.Configuration.Calibration
             // 2500 ms with one channel shows 0.5.
             uint duration_ms = (uint) (calChannelFR.HasValue && calChannelLR.HasValue ? STEP_TIME_ms : STEP_TIME_ms / 2);
 
-            Task.Run(() =>
+            Task.Run(async () =>
             {
                 if (calChannelFR.HasValue)
                 {
                     try
                     {
-                        currentCal = SensorVoltageCalibrator.Calibrate(device, calChannelFR.Value,
+                        // The worker keeps its own task: the loop below clears currentCal once it
+                        // sees this one finished. The centre is not stored once the page has gone.
+                        Task<SensorVoltage> cal = currentCal = SensorVoltageCalibrator.Calibrate(device, calChannelFR.Value,
                             (uint) STEP_TIME_ms / 2);
-                        // Result blocks this worker until sampling ends. The centre is not stored
-                        // once the page has gone.
-                        if (currentCal.Result != null && shouldCalibrate)
-                            portConfFR.Center = currentCal.Result;
+                        SensorVoltage result = await cal;
+                        if (result != null && shouldCalibrate)
+                            portConfFR.Center = result;
                     }
                     catch (CalibrationFailedException e)
                     {
@@ -615,15 +616,16 @@ namespace fenteVex.Configuration.Calibration
             // finished FR one as complete.
             currentCal = null;
 
-            Task.Run(() =>
+            Task.Run(async () =>
             {
                 if (calChannelLR.HasValue)
                 {
                     try
                     {
-                        currentCal = SensorVoltageCalibrator.Calibrate(device, calChannelLR.Value, (uint) STEP_TIME_ms / 2);
-                        if (currentCal.Result != null && shouldCalibrate)
-                            portConfLR.Center = currentCal.Result;
+                        Task<SensorVoltage> cal = currentCal = SensorVoltageCalibrator.Calibrate(device, calChannelLR.Value, (uint) STEP_TIME_ms / 2);
+                        SensorVoltage result = await cal;
+                        if (result != null && shouldCalibrate)
+                            portConfLR.Center = result;
                     }
                     catch (CalibrationFailedException e)
                     {
