@@ -154,13 +154,6 @@ namespace Host
                     range.LowerValue = values[0];
                 range.OnDragCompleted();
             }
-            else
-            {
-                var slider = (Slider)view;
-                ((ISliderController)slider).SendDragStarted();
-                slider.Value = values[0];
-                ((ISliderController)slider).SendDragCompleted();
-            }
         }
 
         /// <summary>

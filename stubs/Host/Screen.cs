@@ -101,10 +101,6 @@ namespace Host
                                   : Number(range.LowerValue) + "," + Number(range.UpperValue);
                     output.Add($"<slider {Sliders.Count}: {values} ({Number(range.MinimumValue)}..{Number(range.MaximumValue)})>");
                     break;
-                case Slider slider:
-                    Sliders.Add(slider);
-                    output.Add($"<slider {Sliders.Count}: {Number(slider.Value)} ({Number(slider.Minimum)}..{Number(slider.Maximum)})>");
-                    break;
                 case ProgressBar progress:
                     output.Add($"progress: {progress.Progress * 100:0}%");
                     break;
@@ -163,11 +159,6 @@ namespace Host
                 case ViewCell viewCell:
                     if (viewCell.View != null)
                         Walk(viewCell.View, parts);
-                    break;
-                case TextCell textCell:
-                    parts.Add(textCell.Text);
-                    if (!string.IsNullOrEmpty(textCell.Detail))
-                        parts.Add(textCell.Detail);
                     break;
             }
             PropertyInfo isEnabled = cell.BindingContext?.GetType().GetProperty("IsEnabled");

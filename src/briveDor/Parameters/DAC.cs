@@ -12,18 +12,10 @@ namespace briveDor.Parameters
         [JsonProperty]
         private DACVoltage[] voltages;
 
-        [JsonIgnore]
-        public int Length { get { return voltages.Length; } }
-
         [JsonConstructor]
         public DAC(DACVoltage[] voltages)
         {
             this.voltages = voltages.ToArray();
-        }
-
-        public DACVoltage this[int i]
-        {
-            get { return voltages[i]; }
         }
 
         public override string ToString()

@@ -24,7 +24,6 @@ namespace Android.Bluetooth
 
     public enum Bond
     {
-        None = 10,
         Bonded = 12
     }
 

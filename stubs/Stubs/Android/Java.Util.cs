@@ -20,14 +20,6 @@ namespace Java.Util
             return new UUID(Guid.Parse(name));
         }
 
-        /// <summary>
-        /// Lower-case hex with dashes, as Java writes it.
-        /// </summary>
-        public override string ToString()
-        {
-            return value.ToString();
-        }
-
         public override bool Equals(object obj)
         {
             return obj is UUID other && value == other.value;

@@ -25,11 +25,6 @@ namespace Xamarin.Forms.Platform.Android
 
         private Page shownPage;
 
-        protected override void OnCreate(global::Android.OS.Bundle bundle)
-        {
-            base.OnCreate(bundle);
-        }
-
         /// <summary>
         /// Plays the renderer's part: starts the application and shows its main page; a navigation
         /// page's top page appears on push and pop, and the page it covers or replaces disappears.

@@ -138,14 +138,6 @@ namespace Acr.UserDialogs
         private static readonly List<Dialog> open = new List<Dialog>();
         private static string loading;
 
-        /// <summary>
-        /// The open dialogs, top (newest) first.
-        /// </summary>
-        public static IReadOnlyList<Dialog> Open
-        {
-            get { lock (sync) return open.AsEnumerable().Reverse().ToList(); }
-        }
-
         public static Dialog Top
         {
             get { lock (sync) return open.LastOrDefault(); }
@@ -157,7 +149,7 @@ namespace Acr.UserDialogs
         public static string Loading
         {
             get { lock (sync) return loading; }
-            internal set { lock (sync) { loading = value; Monitor.PulseAll(sync); } }
+            internal set { lock (sync) loading = value; }
         }
 
         /// <summary>
@@ -170,34 +162,10 @@ namespace Acr.UserDialogs
             top.Result.TrySetResult(ok);
         }
 
-        /// <summary>
-        /// Waits until a dialog whose title or message contains <paramref name="text"/> is open;
-        /// null if none opened within <paramref name="timeout"/>.
-        /// </summary>
-        public static Dialog WaitFor(string text, TimeSpan timeout)
-        {
-            DateTime end = DateTime.UtcNow + timeout;
-            lock (sync)
-            {
-                while (true)
-                {
-                    Dialog found = open.LastOrDefault(d => (d.Title ?? "").Contains(text, StringComparison.OrdinalIgnoreCase) ||
-                                                           (d.Message ?? "").Contains(text, StringComparison.OrdinalIgnoreCase));
-                    TimeSpan left = end - DateTime.UtcNow;
-                    if (found != null || left <= TimeSpan.Zero)
-                        return found;
-                    Monitor.Wait(sync, left);
-                }
-            }
-        }
-
         internal static Task<bool> Show(Dialog dialog, CancellationToken? cancelToken)
         {
             lock (sync)
-            {
                 open.Add(dialog);
-                Monitor.PulseAll(sync);
-            }
             cancelToken?.Register(() =>
             {
                 Close(dialog);
@@ -209,10 +177,7 @@ namespace Acr.UserDialogs
         private static void Close(Dialog dialog)
         {
             lock (sync)
-            {
                 open.Remove(dialog);
-                Monitor.PulseAll(sync);
-            }
         }
     }
 
