@@ -54,14 +54,7 @@ namespace fenteVex.Tests
             TestApp.Do("press Begin");
 
             // The failure shows straight after the centre step, before the joystick is asked forward.
-            var watch = Stopwatch.StartNew();
-            string screen;
-            while (!(screen = TestApp.Screen()).Contains("Calibration failed for:"))
-            {
-                Assert.DoesNotContain("fully forward", screen);
-                Assert.True(watch.Elapsed.TotalSeconds < 10, screen);
-                Thread.Sleep(100);
-            }
+            string screen = TestApp.WaitFor("Calibration failed for:", 10, notBefore: "fully forward");
             Assert.Contains("Proportional Forward/Reverse", screen);
             Assert.DoesNotContain("Proportional Left/Right", screen);
             Assert.Contains("[Begin]", screen);

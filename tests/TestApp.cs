@@ -91,14 +91,16 @@ namespace fenteVex.Tests
         }
 
         /// <summary>
-        /// Waits until the screen shows the text; returns the screen.
+        /// Waits until the screen shows the text, failing if <paramref name="notBefore"/> shows first;
+        /// returns the screen.
         /// </summary>
-        public static string WaitFor(string text, int seconds = 15)
+        public static string WaitFor(string text, int seconds = 15, string notBefore = null)
         {
             var watch = Stopwatch.StartNew();
             string screen;
             while (!(screen = Screen()).Contains(text))
             {
+                Assert.False(notBefore != null && screen.Contains(notBefore), $"'{notBefore}' showed before '{text}':\n{screen}");
                 Assert.True(watch.Elapsed.TotalSeconds < seconds, $"'{text}' did not show:\n{screen}");
                 Thread.Sleep(100);
             }
