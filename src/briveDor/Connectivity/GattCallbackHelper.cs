@@ -47,7 +47,7 @@ namespace briveDor.Connectivity
                     parent.OnConnectionStatusChanged?.Invoke(this, new ConnectionEventArgs(newState == ProfileState.Connected));
                 }
             }
-            else if (status == (GattStatus)GATT_CONN_TIMEOUT)
+            else if (status == (GattStatus)GATT_CONN_TIMEOUT || newState == ProfileState.Disconnected)
             {
                 parent.OnConnectionStatusChanged?.Invoke(this, new ConnectionEventArgs(false));
             }

@@ -109,9 +109,10 @@ namespace Stubs
         }
 
         /// <summary>
-        /// Stops advertising; open links are lost as when a device goes out of range.
+        /// Stops advertising; open links are lost as when a device goes out of range, or with the
+        /// GATT status given (e.g. 19, the controller ended the link).
         /// </summary>
-        public void Stop()
+        public void Stop(int status = GATT_CONN_TIMEOUT)
         {
             Air.Withdraw(this);
 
@@ -123,7 +124,7 @@ namespace Stubs
                 calibrationTimer?.Dispose();
             }
             foreach (BluetoothGatt link in open)
-                link.Drop((GattStatus)GATT_CONN_TIMEOUT);
+                link.Drop((GattStatus)status);
         }
 
         /// <summary>
