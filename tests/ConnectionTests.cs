@@ -120,9 +120,33 @@ namespace fenteVex.Tests
                 await Assert.ThrowsAsync<TimeoutException>(() => Task.Run(connection.GetParamSet<SystemVoltageParamSet>));
                 Assert.Null(Dialogs.Loading);
 
-                // A controller gone: the write fails
+                // A controller gone under the loading line: the next write fails, and the line goes
+                controller.Apply("VOLTAGE,99999");
+                Task<SystemVoltageParamSet> lost = Task.Run(connection.GetParamSet<SystemVoltageParamSet>);
+                Controller.WaitUntil(() => Dialogs.Loading == "Reconnecting...", "no reconnecting line");
                 controller.Stop();
+                await Assert.ThrowsAsync<TimeoutException>(() => lost);
+                Assert.Null(Dialogs.Loading);
                 await Assert.ThrowsAsync<TimeoutException>(() => connection.GetParamSet<NameParamSet>());
+
+                // ... and so does an update's header, at once
+                Task<bool> update = Task.Run(() => connection.UpdateFirmware(new byte[512]));
+                Assert.Same(update, await Task.WhenAny(update, Task.Delay(5000)));
+                await Assert.ThrowsAsync<TimeoutException>(() => update);
+            }
+        }
+
+        [Fact]
+        public async Task AControllerThatEndsTheLinkIsReportedGone()
+        {
+            SimulatedController controller = Controller.Start();
+            using (briveDorConnection connection = await Controller.Connect())
+            {
+                var reported = new TaskCompletionSource<bool>();
+                connection.OnConnectionStatusChanged += (s, e) => reported.TrySetResult(e.IsConnected);
+                controller.Stop(19);
+                Assert.True(reported.Task.Wait(5000), "no disconnect reported");
+                Assert.False(reported.Task.Result);
             }
         }
 
@@ -168,7 +192,10 @@ namespace fenteVex.Tests
             briveDorBluetooth_Android port = Controller.Port();
             using (briveDorConnection connection = await Controller.Connect(port))
             {
+                // The block the controller asks for in reply to the header goes at once, not after it asks again (1 s)
+                Stopwatch watch = Stopwatch.StartNew();
                 Assert.True(await Task.Run(() => connection.UpdateFirmware(image)));
+                Assert.True(watch.ElapsedMilliseconds < 1000, $"took {watch.ElapsedMilliseconds} ms");
 
                 controller.CorruptBlock = 2;
                 Assert.True(await Task.Run(() => connection.UpdateFirmware(image)));

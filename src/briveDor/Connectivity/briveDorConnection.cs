@@ -218,8 +218,9 @@ namespace briveDor.Connectivity
         }
 
         /// <summary>
-        /// Sends the update header, then OnDataReceived answers each block request the controller
-        /// makes. Returns true only if the final reply is an ACK within seven minutes.
+        /// Sends the update header and answers the block request that replies to it, then
+        /// OnDataReceived answers each further block request the controller makes. Returns true
+        /// only if the final reply is an ACK within seven minutes.
         /// </summary>
         public async Task<bool> UpdateFirmware(byte[] firmwareImage)
         {
@@ -231,8 +232,12 @@ namespace briveDor.Connectivity
             FirmwareUpdateParamSet fws = new FirmwareUpdateParamSet(paddedFirmwareImage);
             byte[] cmd = api.CreateSetParamSetCmd(fws);
 
-            await SendAndWait<FirmwareBlockRequestParamSet>(cmd).
-                                ContinueWith(t => { transactionInProgressEvent.Reset(); }).ConfigureAwait(false);
+            FirmwareBlockRequestParamSet request = await SendAndWait<FirmwareBlockRequestParamSet>(cmd).ConfigureAwait(false);
+            transactionInProgressEvent.Reset();
+
+            currFWBlock = request.FirmwareBlockNum;
+            expectedParamSet = typeof(ParamSet);
+            await port.Send(api.CreateSetParamSetCmd(new FirmwareBlockParamSet(paddedFirmwareImage, (ushort)currFWBlock))).ConfigureAwait(false);
 
             if (!await Task.Run(() => {
                 // Blocks a pool thread rather than the caller while the whole image is
@@ -306,6 +311,8 @@ namespace briveDor.Connectivity
             }
             catch (InvalidOperationException e)
             {
+                if (tries > 0)
+                    UserDialogs.Instance.HideLoading();
                 throw new TimeoutException(e.Message);
             }
             finally
@@ -361,9 +368,7 @@ namespace briveDor.Connectivity
                                 // is accepted.
                                 expectedParamSet = typeof(ParamSet);
                                 currSendTask = port.Send(cmd);
-                                // The empty continuation never faults, so a failed send does not
-                                // throw here.
-                                await currSendTask.ContinueWith(new Action<Task>(t => { }));
+                                await currSendTask;
                             }
                             catch (System.Exception s)
                             {
