@@ -1,4 +1,5 @@
 using System.Linq;
+using Android.Bluetooth;
 using System.Threading;
 using System.Threading.Tasks;
 using briveDor;
@@ -96,6 +97,36 @@ namespace fenteVex.Tests
                     () => SensorVoltageCalibrator.Calibrate(device, Channel.CH1, 100));
                 Assert.Equal("Device timed out", gone.Message);
             }
+        }
+
+        [Fact]
+        public async Task AWatcherMadeWithBluetoothOffListsTheControllerOnceItIsOn()
+        {
+            SimulatedController controller = Controller.Start();
+            BluetoothAdapter.DefaultAdapter.Disable();
+            using (briveDorPortWatcher watcher = await briveDorPortWatcher.Create())
+            {
+                Thread.Sleep(1500);
+                BluetoothAdapter.DefaultAdapter.Enable();
+                using (iDrive device = await Connect(watcher))
+                    Assert.Equal("i-Drive", await device.GetName());
+            }
+            controller.Stop();
+        }
+
+        [Fact]
+        public async Task ADataSetWhoseReadFailsPutsTheControllerBackInItsMode()
+        {
+            SimulatedController controller = Controller.Start();
+            using (briveDorPortWatcher watcher = await briveDorPortWatcher.Create())
+            using (iDrive device = await Connect(watcher))
+            {
+                controller.Apply("MINUTES,-5");
+                var dataSet = new briveDorDataSet(System.DateTime.UtcNow, device, "1.0.5.10", "Diag Only", "i-Drive Config", "Android 9", "0A1B2C3D4E5F");
+                Assert.Equal("", await dataSet.ToDBCommandString());
+                Assert.Equal("RUN", controller.Get("MODE"));
+            }
+            controller.Stop();
         }
     }
 }

@@ -84,12 +84,18 @@ namespace briveDor
             try
             {
                 // The device is switched to CONFIG for the reads and then put back in its earlier
-                // mode.
+                // mode, also when a read fails.
                 Mode originalMode = await device.GetMode();
                 await device.SetMode(Mode.CONFIG);
-                await GetStaticData();
-                await GetConfigurableData();
-                await device.SetMode(originalMode);
+                try
+                {
+                    await GetStaticData();
+                    await GetConfigurableData();
+                }
+                finally
+                {
+                    await device.SetMode(originalMode);
+                }
 
                 StringBuilder parameters = new StringBuilder("$DATASET,");
                 // Unix seconds, taking dataCaptureTime as UTC; example: 1970-01-02 00:00 gives

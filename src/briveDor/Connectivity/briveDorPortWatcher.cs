@@ -32,7 +32,7 @@ namespace briveDor.Connectivity
     public class briveDorPortWatcher : IDisposable
     {
         public EventHandler<PortAddedOrRemovedEventArgs> PortAddedOrRemoved;
-        Task watcher;
+        Task<Task> watcher;
 
         const UInt16 USB_VID = 0x03EB;
 		const UInt16 USB_PID = 0x0268;
@@ -42,6 +42,7 @@ namespace briveDor.Connectivity
         Dictionary<string, BluetoothDevice> currentDevices;
         Guid BLE_SHIELD_SERVICE = new Guid("713D2800-503E-4C75-BA94-3148F18D941E");
 
+        BluetoothAdapter adapter;
         BluetoothLeScanner scanner;
         briveDorScanCallback scanCallback;
 
@@ -58,9 +59,9 @@ namespace briveDor.Connectivity
 
         private briveDorPortWatcher()
         {
-            watcher = new Task(Watcher_Task);
+            watcher = new Task<Task>(Watcher_Task);
             BluetoothManager bm = (BluetoothManager)Android.App.Application.Context.GetSystemService(Android.App.Application.BluetoothService);
-            scanner = bm.Adapter.BluetoothLeScanner;            
+            adapter = bm.Adapter;
         }
 
         public static async Task<briveDorPortWatcher> Create()
@@ -78,18 +79,26 @@ namespace briveDor.Connectivity
         }
 
         /// <summary>
-        /// Restarts the scan every second and compares the device names against the last snapshot.
+        /// Compares the device names against the last snapshot every second. The scan starts once the
+        /// adapter has a scanner (it has none while Bluetooth is off) and then runs until the watcher
+        /// stops, as Android throttles an app that starts more than five scans in thirty seconds.
         /// Devices are never removed from the dictionary, so RemovedPorts stays empty in practice.
         /// </summary>
-        private async void Watcher_Task()
+        private async Task Watcher_Task()
         {
             do
             {
-				scanner.StartScan(scanCallback);
+				if (scanner == null)
+				{
+					scanner = adapter.BluetoothLeScanner;
+					scanner?.StartScan(scanCallback);
+				}
 
 				if (currentDevices != null)
 				{
-					List<string> newPorts = currentDevices.Keys.ToList<string>();
+					List<string> newPorts;
+					lock (currentDevices)
+						newPorts = currentDevices.Keys.ToList<string>();
 
 					List<string> addedPorts = newPorts.Except(currentPorts).ToList<string>();
 					List<string> removedPorts = currentPorts.Except(newPorts).ToList<string>();
@@ -107,11 +116,10 @@ namespace briveDor.Connectivity
 					}
 				}
 
-				// async void, so the Wait in Dispose can return before the scan loop has stopped.
 				await Task.Delay(1000);
-				scanner.StopScan(scanCallback);
 
             } while (shouldUpdateList);
+			scanner?.StopScan(scanCallback);
         }
 
         public async Task<briveDor> Connect(string deviceName)
@@ -127,7 +135,9 @@ namespace briveDor.Connectivity
             {
                 // Throws KeyNotFoundException for an unknown name, which is turned into
                 // ConnectionException below.
-                BluetoothDevice device = currentDevices[deviceName];
+                BluetoothDevice device;
+                lock (currentDevices)
+                    device = currentDevices[deviceName];
                 if (device != null)
                     return new briveDorBluetooth_Android(device);
             }
@@ -144,9 +154,10 @@ namespace briveDor.Connectivity
                 if (disposing)
                 {
                     shouldUpdateList = false;
-                    watcher.Wait();
+                    watcher.Result.Wait();
 
-                    currentDevices.Clear();
+                    lock (currentDevices)
+                        currentDevices.Clear();
                 }
 
                 disposedValue = true;
@@ -169,7 +180,7 @@ namespace briveDor.Connectivity
 
             /// <summary>
             /// Shares the watcher's dictionary, so results appear in it directly; the scan callback
-            /// and the watcher loop use it without a lock.
+            /// and the watcher loop lock it, as results come on another thread.
             /// </summary>
             public briveDorScanCallback(ref Dictionary<string, BluetoothDevice> deviceList)
             {
@@ -186,8 +197,11 @@ namespace briveDor.Connectivity
                         // Devices with no advertised name are skipped because the name is the key.
                         if (result.Device.Name != null)
                         {
-                            if (!deviceList.ContainsKey(result.Device.Name))
-                                deviceList.Add(result.Device.Name, result.Device);
+                            lock (deviceList)
+                            {
+                                if (!deviceList.ContainsKey(result.Device.Name))
+                                    deviceList.Add(result.Device.Name, result.Device);
+                            }
                         }
                     }
                 }

@@ -34,6 +34,7 @@ namespace Android.Bluetooth
         {
             lock (advertisers)
                 advertisers.Add(peripheral);
+            BluetoothAdapter.DefaultAdapter.Scanner.Advertised(peripheral);
         }
 
         public static void Withdraw(IGattPeripheral peripheral)

@@ -50,12 +50,15 @@ namespace Android.Bluetooth
 
         private BluetoothAdapter()
         {
-            BluetoothLeScanner = new BluetoothLeScanner(this);
+            Scanner = new BluetoothLeScanner(this);
         }
 
         public bool IsEnabled { get { return isEnabled; } }
 
-        public BluetoothLeScanner BluetoothLeScanner { get; }
+        internal BluetoothLeScanner Scanner { get; }
+
+        // As on Android, there is no scanner while the radio is off.
+        public BluetoothLeScanner BluetoothLeScanner { get { return isEnabled ? Scanner : null; } }
 
         public bool Enable()
         {

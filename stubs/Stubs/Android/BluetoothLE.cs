@@ -1,6 +1,6 @@
 // Stand-in for Mono.Android's Android.Bluetooth.LE: the scanner and scan result types and members
 // this repo calls. A scan reports each peripheral advertising in the stand-in's air (Air.cs) once,
-// on the scanner's own thread.
+// on the scanner's own thread, as it is found.
 using System.Collections.Generic;
 using Android.OS;
 using Android.Runtime;
@@ -51,16 +51,33 @@ namespace Android.Bluetooth.LE
         }
 
         /// <summary>
-        /// Reports what is advertising now, unless the scan is stopped or the radio is off first.
+        /// Reports what is advertising now, and then each peripheral that starts advertising, until
+        /// the scan is stopped or the radio is off.
         /// </summary>
         public void StartScan(ScanCallback callback)
         {
             lock (scanning)
                 scanning.Add(callback);
+            Report(callback, Air.Advertisers);
+        }
 
+        /// <summary>
+        /// A peripheral starts advertising: the running scans hear of it.
+        /// </summary>
+        internal void Advertised(IGattPeripheral peripheral)
+        {
+            ScanCallback[] running;
+            lock (scanning)
+                running = new List<ScanCallback>(scanning).ToArray();
+            foreach (ScanCallback callback in running)
+                Report(callback, new[] { peripheral });
+        }
+
+        private void Report(ScanCallback callback, IGattPeripheral[] peripherals)
+        {
             queue.Post(() =>
             {
-                foreach (IGattPeripheral peripheral in Air.Advertisers)
+                foreach (IGattPeripheral peripheral in peripherals)
                 {
                     lock (scanning)
                     {
