@@ -79,5 +79,14 @@ namespace fenteVex.Tests
             Assert.Equal(image.Skip(512), block.Skip(6).Take(512));
             Assert.Equal(new[] { (byte)(crc >> 8), (byte)crc, (byte)'\n' }, block.Skip(518));
         }
+
+        [Fact]
+        public void RangeValuesAddAndSubtractIntoNewValues()
+        {
+            LimitedRangeInt a = new Percentage(30), b = new Percentage(20);
+            LimitedRangeInt sum = a + b, difference = a - b, more = a + 5;
+            Assert.Equal(new[] { 50, 10, 35, 30, 20 }, new int[] { sum, difference, more, a, b });
+            Assert.IsType<Percentage>(sum);
+        }
     }
 }

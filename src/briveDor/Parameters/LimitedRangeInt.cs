@@ -69,49 +69,52 @@ namespace briveDor.Parameters
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return value.GetHashCode();
 		}
 
 		public static bool operator <(LimitedRangeInt a, LimitedRangeInt b) => a.value < b.value;
 		public static bool operator <=(LimitedRangeInt a, LimitedRangeInt b) => a.value <= b.value;
 		public static bool operator >(LimitedRangeInt a, LimitedRangeInt b) => a.value > b.value;
 		public static bool operator >=(LimitedRangeInt a, LimitedRangeInt b) => a.value >= b.value;
-		public static bool operator ==(LimitedRangeInt a, LimitedRangeInt b) => a.value == b.value;
-		public static bool operator !=(LimitedRangeInt a, LimitedRangeInt b) => a.value != b.value;
+		public static bool operator ==(LimitedRangeInt a, LimitedRangeInt b) => a is null || b is null ? ReferenceEquals(a, b) : a.value == b.value;
+		public static bool operator !=(LimitedRangeInt a, LimitedRangeInt b) => !(a == b);
 
 
 		/// <summary>
-		/// Adds a to b
+		/// Adds a to b, in a new value of a's type
 		/// </summary>
 		public static LimitedRangeInt operator +(LimitedRangeInt a, LimitedRangeInt b)
 		{
 			var result = a.value + b.value;
 			a.CheckBounds(result);
-			a.value = result;
-			return a;
+			var copy = (LimitedRangeInt)a.MemberwiseClone();
+			copy.value = result;
+			return copy;
 		}
 
 		/// <summary>
-		/// Adds b ints to the value of a
+		/// Adds b ints to the value of a, in a new value of a's type
 		/// </summary>
 		public static LimitedRangeInt operator +(LimitedRangeInt a, int b)
 		{
 			var result = a.value + b;
 			a.CheckBounds(result);
-			a.value = result;
-			return a;
+			var copy = (LimitedRangeInt)a.MemberwiseClone();
+			copy.value = result;
+			return copy;
 		}
 		
 
 		/// <summary>
-		/// Subtracts a to b
+		/// Subtracts a to b, in a new value of a's type
 		/// </summary>
 		public static LimitedRangeInt operator -(LimitedRangeInt a, LimitedRangeInt b)
 		{
 			var result = a.value - b.value;
 			a.CheckBounds(result);
-			a.value = result;
-			return a;
+			var copy = (LimitedRangeInt)a.MemberwiseClone();
+			copy.value = result;
+			return copy;
 		}
 
 		public static implicit operator int(LimitedRangeInt val)
