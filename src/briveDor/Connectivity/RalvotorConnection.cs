@@ -76,14 +76,23 @@ namespace Ralvotor.Connectivity
                 new RemoteCertificateValidationCallback(ValidateServerCertificate),
                 null);
                 // Blocks until the handshake ends. The server certificate is checked against
-                // ServerName by ValidateServerCertificate.
-                sslStream.AuthenticateAsClient(ServerName);
+                // ServerName by ValidateServerCertificate. A failed handshake closes the link, so
+                // a later Setup starts afresh.
+                try
+                {
+                    sslStream.AuthenticateAsClient(ServerName);
+                }
+                catch
+                {
+                    CloseConnection();
+                    throw;
+                }
             }
         }
 
         public void CloseConnection()
         {
-            if (client != null && client.Connected)
+            if (client != null)
             {
                 client.Close();
                 client = null;
@@ -123,7 +132,8 @@ namespace Ralvotor.Connectivity
                 sslStream.ReadTimeout = TimeoutRXTX;
                 sslStream.WriteTimeout = TimeoutRXTX;
 
-                await sslStream.WriteAsync(messsage, 0, messsage.Length).ContinueWith(async t => await sslStream.FlushAsync());
+                await sslStream.WriteAsync(messsage, 0, messsage.Length);
+                await sslStream.FlushAsync();
 
                 readString = await ReadMessage(sslStream);
 
@@ -152,15 +162,15 @@ namespace Ralvotor.Connectivity
             StringBuilder messageData = new StringBuilder();
 
             int bytes = -1;
+            // One Decoder class for the whole message converts from bytes to UTF8, keeping a
+            // character split across two reads
+            Decoder decoder = Encoding.UTF8.GetDecoder();
             do
             {
                 await sslStream.ReadAsync(buffer, 0, buffer.Length)
                     .ContinueWith(t =>
                 {
                     bytes = t.Result;
-
-                    // Use Decoder class to convert from bytes to UTF8
-                    Decoder decoder = Encoding.UTF8.GetDecoder();
 
                     char[] chars = new char[decoder.GetCharCount(buffer, 0, bytes)];
                     decoder.GetChars(buffer, 0, bytes, chars, 0);
