@@ -88,6 +88,34 @@ namespace fenteVex.Tests
         }
 
         [Fact]
+        public void ChannelsShowTheLostLinkOnReturningFromAnAssignment()
+        {
+            SimulatedController controller = TestApp.StartConfiguration();
+            TestApp.Do("tap 1");
+            TestApp.WaitFor("6. Channel 6");
+            TestApp.Do("tap 5");
+            TestApp.WaitFor("11. TTS");
+
+            controller.Stop();
+            TestApp.Do("back");
+            TestApp.WaitFor("Connection Lost");
+        }
+
+        [Fact]
+        public void MouseAssignmentsShowTheLostLinkOnReturningFromAnAssignment()
+        {
+            SimulatedController controller = TestApp.StartConfiguration();
+            TestApp.Do("tap 2");
+            TestApp.WaitFor("3. Click | Channel 6");
+            TestApp.Do("tap 3");
+            TestApp.WaitFor("7. Channel 6");
+
+            controller.Stop();
+            TestApp.Do("back");
+            TestApp.WaitFor("Connection Lost");
+        }
+
+        [Fact]
         public void EditingTheDeviceNameWritesName()
         {
             SimulatedController controller = TestApp.StartConfiguration();

@@ -46,7 +46,17 @@ namespace fenteVex.Configuration.Channels
         /// </summary>
         protected async override void OnAppearing() {
             if (Items.Count > 0) {
-                var assignments = await device.GetChannelAssignments();
+                ChannelAssignments assignments;
+                try {
+                    assignments = await device.GetChannelAssignments();
+                } catch (Exception e) {
+                    // A lost link goes to the disconnect path, as in SetupPage.
+                    if (e is TimeoutException || e is InvalidOperationException) {
+                        HandleDisconnect();
+                        return;
+                    }
+                    throw;
+                }
 
                 for (var i = 0; i < Items.Count; i++) {
                     // Assumes assignments has at least Items.Count entries and each enum value
@@ -77,8 +87,11 @@ namespace fenteVex.Configuration.Channels
                     }
                 }).ContinueWith((t) =>
                 {
-                    // The continuation runs on the UI thread even when the fetch failed, so
-                    // sensorVoltages and channelAssignments may still be null here.
+                    // The continuation runs on the UI thread even when the fetch failed; then
+                    // channelAssignments, read last, is still null and no rows are built.
+                    if (channelAssignments == null)
+                        return;
+
                     channelAssignmentsText = Application.Current.Resources.Where(kvp => kvp.Key.StartsWith("assignment_"))
                                                  .Select(kvp => (string)kvp.Value)
                                                  .ToList();

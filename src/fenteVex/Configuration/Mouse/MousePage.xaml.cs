@@ -72,8 +72,20 @@ namespace fenteVex.Configuration.Mouse
             // built without a device skips the refresh.
             if (Items != null && Items.Count > 0)
             {
-                // Re-load mouse assignments
-                mouseAssignments = await device.GetMouseAssignments();
+                // Re-load mouse assignments; a lost link goes to the disconnect path, as in SetupPage.
+                try
+                {
+                    mouseAssignments = await device.GetMouseAssignments();
+                }
+                catch (Exception e)
+                {
+                    if (e is TimeoutException || e is InvalidOperationException)
+                    {
+                        HandleDisconnect();
+                        return;
+                    }
+                    throw;
+                }
 
                 for (int i = (int)MouseAssignment.MUPDOWN; i < Enum.GetValues(typeof(MouseAssignment)).Length; i++)
                 {
@@ -112,6 +124,10 @@ namespace fenteVex.Configuration.Mouse
             })
             .ContinueWith(t =>
             {
+                // A failed read has gone to the disconnect path or faulted the task; no rows are built.
+                if (mouseAssignments == null)
+                    return;
+
                 // The row count comes from the "mouse_" resources, and each label is paired by
                 // position with assignmentChannels, so they must follow the assignment order and
                 // not outnumber it.
