@@ -86,7 +86,8 @@ namespace fenteVex.Configuration.Misc
 
         /// <summary>
         /// Only acts while a device is held; device is cleared at the end of the main-thread
-        /// callback, so calls made after that do nothing.
+        /// callback, so calls made after that, and callbacks queued before it that run later, do
+        /// nothing beyond the alert.
         /// </summary>
         void HandleDisconnect()
         {
@@ -99,6 +100,10 @@ namespace fenteVex.Configuration.Misc
                     UserDialogs.Instance.HideLoading();
                     await UserDialogs.Instance.AlertAsync((string)Application.Current.Resources["comm_failure_message"],
                                                     (string)Application.Current.Resources["comm_failure_title"]);
+
+                    // A callback queued by an earlier failure may already have released the device.
+                    if (device == null)
+                        return;
 
                     // Disposes the connection before leaving the page, and only once.
                     if (!device.IsDisposed)
@@ -130,6 +135,12 @@ namespace fenteVex.Configuration.Misc
                 }
             }).ContinueWith(t =>
             {
+                // A failed read leaves mt null (the timeout went to the disconnect path); no cells
+                // are built. The cells of an earlier appearance are replaced, not repeated.
+                if (mt == null)
+                    return;
+                Items.Clear();
+
                 switchView = new SwitchCellModel
                 {
                     Label = (string)Application.Current.Resources["mt_toggle"],
@@ -231,7 +242,8 @@ namespace fenteVex.Configuration.Misc
                                 outputView.PropertyChanged -= SetDoubleTapSettings;
                                 switchView.PropertyChanged -= SetDoubleTapSettings;
 
-                                Items.Clear();
+                                // This runs on a worker thread; the bound list is changed on the UI thread.
+                                Device.BeginInvokeOnMainThread(() => Items.Clear());
                                 HandleDisconnect();
                             }
                             else
