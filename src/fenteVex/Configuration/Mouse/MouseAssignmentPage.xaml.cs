@@ -49,7 +49,8 @@ namespace fenteVex.Configuration.Mouse
 
         /// <summary>
         /// Shows the failure alert on the main thread, disposes the device and returns to the root
-        /// page. The null check keeps a second call from running after the device has been cleared.
+        /// page. The null checks keep a second call, or a second queued callback, from running after
+        /// the device has been cleared.
         /// </summary>
         void HandleDisconnect()
         {
@@ -60,6 +61,9 @@ namespace fenteVex.Configuration.Mouse
                     await UserDialogs.Instance.AlertAsync(
                         (string)Application.Current.Resources["comm_failure_message"],
                         (string)Application.Current.Resources["comm_failure_title"]);
+
+                    // A callback queued by an earlier failure may already have released the device.
+                    if (device == null) return;
 
                     if (!device.IsDisposed) device.Dispose();
 
@@ -92,6 +96,10 @@ namespace fenteVex.Configuration.Mouse
 
             }).ContinueWith(t =>
             {
+                // A failed read leaves tempAssignments, read last, null; no rows are built.
+                if (tempAssignments == null)
+                    return;
+
                 Items = new ObservableCollection<BaseViewCellModel>();
                 // The first resource whose key starts with "assignment_" labels the "none" row,
                 // and each channel's use value indexes this list, so the order of these resources
