@@ -37,6 +37,11 @@ namespace fenteVex.Configuration.Channels
 					center = value;
 					if (PropertyChanged != null)
 						PropertyChanged(this, new PropertyChangedEventArgs("Center"));
+					// A limit the new centre has passed moves to the centre.
+					if (deadBandLow > center)
+						DeadBandLow = center;
+					if (deadBandHigh < center)
+						DeadBandHigh = center;
 				}
 			}
 		}
