@@ -123,5 +123,16 @@ namespace fenteVex.Tests
             TestApp.WaitFor("11. Factory Reset", 60);
             Assert.Equal("0,0,DISABLED,DISABLED", controller.Get("MAPPED"));
         }
+
+        [Fact]
+        public void LeavingChairCalibrationEarlyStopsTheChair()
+        {
+            SimulatedController controller = Open("tap 6");
+            TestApp.WaitFor("The chair will drive itself in two circles.");
+            TestApp.Do("yes");
+            TestApp.Expect(controller, "MAPPED", "0,-10000,DISABLED,DISABLED", 9);
+            TestApp.Do("back");
+            TestApp.Expect(controller, "MAPPED", "0,0,DISABLED,DISABLED");
+        }
     }
 }

@@ -63,6 +63,10 @@ namespace fenteVex.Diagnostics
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            // A token cancelled when the page last disappeared is replaced, so the reader starts
+            // again when the page appears again.
+            if (this.diagnosticsCancel.IsCancellationRequested)
+                this.diagnosticsCancel = new CancellationTokenSource();
             // Setup runs off the UI thread because it awaits several device round trips. UI
             // updates inside it are marshalled back to the main thread.
             if (this.isChairCalibration)
@@ -277,7 +281,13 @@ namespace fenteVex.Diagnostics
                                 this.shouldReadDiagnostics = false;
                                 break;
                             }
-                            else if (e is TaskCanceledException)
+                            else if (e is briveDor.Connectivity.ConnectionException || e is NullReferenceException)
+                            {
+                                this.HandleDisconnect();
+                                this.shouldReadDiagnostics = false;
+                                break;
+                            }
+                            else if (e is OperationCanceledException)
                             {
                                 this.shouldReadDiagnostics = false;
                                 break;
@@ -289,16 +299,16 @@ namespace fenteVex.Diagnostics
                 numCircles++;
             }
 
-            // The zero command and the automatic pop happen only when both circles finished. Any
-            // early exit has already cleared the flag and been handled elsewhere.
-            if (this.shouldReadDiagnostics)
-            {
-                m = new Mapped(Zero, Zero);
-                //Send zero command to make sure power goes to 0
-                await this.device.SetMapped(m);
+            // The zero command is sent on every exit, so the chair also stops when the page is left
+            // early. The automatic pop happens only when both circles finished. Any early exit has
+            // already cleared the flag and been handled elsewhere.
+            bool finished = this.shouldReadDiagnostics;
+            m = new Mapped(Zero, Zero);
+            //Send zero command to make sure power goes to 0
+            await this.device.SetMapped(m);
 
+            if (finished)
                 Device.BeginInvokeOnMainThread(() => this.Navigation.PopAsync()); // move back to the setting menu screen
-            }
         }
 
         private void HandleChairVector(object sender, briveDor.Connectivity.ChairEventArgs e)
@@ -452,7 +462,7 @@ namespace fenteVex.Diagnostics
                 {
                     // Cancellation, whether from OnDisappearing or HandleDisconnect, ends the loop
                     // without showing a disconnect dialog.
-                    if (e is TaskCanceledException)
+                    if (e is OperationCanceledException)
                     {
                         this.shouldReadDiagnostics = false;
                         break;
