@@ -200,5 +200,16 @@ namespace fenteVex.Tests
             Assert.Equal("PROP_FR,PROP_LR,MODE,SIPNPUFF,NONE,SAFETYSW", controller.Get("ASSIGNMENT"));
             Assert.Equal("7500", controller.Get("SPEED"));
         }
+
+        [Fact]
+        public void FactoryResetOnALostLinkReportsTheLostConnection()
+        {
+            SimulatedController controller = TestApp.StartConfiguration();
+            TestApp.WaitFor(Loaded);
+            controller.Stop();
+            TestApp.Do("tap 11", "yes");
+            Assert.DoesNotContain("(loading)", TestApp.WaitFor("Connection Lost"));
+            Assert.Contains("== i-Drive Config ==", TestApp.Do("ok"));
+        }
     }
 }

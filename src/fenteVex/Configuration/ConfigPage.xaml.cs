@@ -276,13 +276,23 @@ namespace fenteVex.Configuration {
                                 IProgressDialog resetDialog = UserDialogs.Instance.Loading((string)Application.Current.Resources["reset_in_progress"]);
                                 resetDialog.Show();
 
-                                // reset the device
-                                await device.SetDefaults();
-
-                                resetDialog.Hide();
+                                try {
+                                    // reset the device
+                                    await device.SetDefaults();
+                                } catch(Exception x) {
+                                    if(x is System.TimeoutException || x is System.InvalidOperationException || x is NullReferenceException) {
+                                        shouldReset = false;
+                                        HandleDisconnect();
+                                    } else {
+                                        throw;
+                                    }
+                                } finally {
+                                    resetDialog.Hide();
+                                }
 
                                 // update the UI elements
-                                await SetupPage();
+                                if(shouldReset)
+                                    await SetupPage();
                             }
                         } else if(idx == (int)MiscIndices.FWU) {
                             if(((BaseViewCellModel)Items[group][idx]).IsEnabled) {
@@ -533,9 +543,9 @@ namespace fenteVex.Configuration {
                         (string)Application.Current.Resources["comm_failure_message"],
                         (string)Application.Current.Resources["comm_failure_title"]);
 
-                    // The device may already have been disposed by another path, so it is disposed
-                    // only if it is still live.
-                    if(!device.IsDisposed)
+                    // The device may already have been disposed by another path, or cleared by an
+                    // earlier disconnect alert, so it is disposed only if it is still there and live.
+                    if(device != null && !device.IsDisposed)
                         device.Dispose();
 
                     // Returning to the root page happens only when something is on the navigation
