@@ -18,9 +18,12 @@ namespace fenteVex.Configuration
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // Only light gray maps back to true, which matches the non-inverted case and not the
-            // inverted one.
-            return (Color)value == Color.LightGray;
+            // Light gray maps back to false, or to true when a parameter inverts the mapping, as
+            // Convert maps them.
+            if (parameter != null)
+                return (Color)value == Color.LightGray;
+            else
+                return (Color)value != Color.LightGray;
         }
     }
 }
