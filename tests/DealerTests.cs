@@ -128,6 +128,18 @@ namespace fenteVex.Tests
         }
 
         [Fact]
+        public void AnAcknowledgedDataSetIsNotKeptForAnotherTry()
+        {
+            TestApp.Start();
+            int seen = DataSetCount();
+            TestApp.Connect();
+            TestApp.Do("press Cancel");
+            WaitForDataSets(seen, "Diag Only", 1);
+            Thread.Sleep(1000);
+            Assert.Null(Settings()["LastDataStr"]);
+        }
+
+        [Fact]
         public async Task TheLicenceServerRefusesTheKeyData()
         {
             TestApp.StartServer();

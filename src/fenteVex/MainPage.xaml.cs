@@ -469,14 +469,15 @@ namespace fenteVex
         {
             if (device != null)
             {
+                connection = connection ?? new DADConnection();
                 var dataSet = new briveDorDataSet(DateTime.UtcNow, device, versionDAD, userName, "i-Drive Config", connection.GetOSFriendlyName(), connection.GetUDID());
                 string dsStr = await dataSet.ToDBCommandString();
                 using (connection = new DADConnection())
                 {
                     connection.Setup();
-                    connection.SendDataSetToDB(dsStr).ContinueWith(didSend =>
+                    await connection.SendDataSetToDB(dsStr).ContinueWith(didSend =>
                     {
-                        if (!didSend.Result)
+                        if (didSend.Status != TaskStatus.RanToCompletion || !didSend.Result)
                         {
                             CrossSettings.Current.AddOrUpdateValue("LastDataStr", dsStr);
                         }
