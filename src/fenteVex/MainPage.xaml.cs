@@ -103,7 +103,7 @@ namespace fenteVex
             childPageActive = false;
         }
 
-        private void Menu_ItemSelected(object sender, SelectedItemChangedEventArgs e)
+        private async void Menu_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
             if (e.SelectedItem == null) return;
 
@@ -116,11 +116,11 @@ namespace fenteVex
                     childPageActive = true;
                     switch (Items.ToList().FindIndex(x => x.Label == cell.Label))
                     {
-                        case (int)MenuIndices.Connect: ConnectButton_Click(cell, e); break;
-                        case (int)MenuIndices.LogIn: LoginButton_Click(cell, e); break;
-                        case (int)MenuIndices.Diagnostics: DiagnosticsButton_Click(cell, e); break;
-                        case (int)MenuIndices.Configuration: ConfigurationButton_Click(cell, e); break;
-                        case (int)MenuIndices.Legal: LegalButton_Click(cell, e); break;
+                        case (int)MenuIndices.Connect: await ConnectButton_Click(cell, e); break;
+                        case (int)MenuIndices.LogIn: await LoginButton_Click(cell, e); break;
+                        case (int)MenuIndices.Diagnostics: await DiagnosticsButton_Click(cell, e); break;
+                        case (int)MenuIndices.Configuration: await ConfigurationButton_Click(cell, e); break;
+                        case (int)MenuIndices.Legal: await LegalButton_Click(cell, e); break;
                     }
                     childPageActive = false;
                 }
@@ -152,7 +152,7 @@ namespace fenteVex
             VersionString = "Software Version: " + finalVersionString;
         }
 
-        private async void DiagnosticsButton_Click(object sender, SelectedItemChangedEventArgs e)
+        private async Task DiagnosticsButton_Click(object sender, SelectedItemChangedEventArgs e)
         {
             var page = new DiagnosticsPage(device, false);
             page.Title = ((BaseViewCellModel)e.SelectedItem).Label;
@@ -160,7 +160,7 @@ namespace fenteVex
             await Navigation.PushAsync(page);
         }
 
-        private async void ConfigurationButton_Click(object sender, SelectedItemChangedEventArgs e)
+        private async Task ConfigurationButton_Click(object sender, SelectedItemChangedEventArgs e)
         {
             currConfigPage = new ConfigPage(device);
             currConfigPage.Title = ((BaseViewCellModel)e.SelectedItem).Label;
@@ -174,7 +174,7 @@ namespace fenteVex
             isReturningFromConfig = true;
         }
 
-        private async void ConnectButton_Click(object sender, SelectedItemChangedEventArgs e)
+        private async Task ConnectButton_Click(object sender, SelectedItemChangedEventArgs e)
         {
             BluetoothManager manager = (BluetoothManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.BluetoothService);
             if (!manager.Adapter.IsEnabled)
@@ -210,7 +210,7 @@ namespace fenteVex
                 device.OnConnectionStatusChanged -= Device_OnConnectionStatusChanged;
 
             device = e.Device;
-            Device.BeginInvokeOnMainThread(() =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 if (device == null || device.IsDisposed)
                 {
@@ -224,7 +224,7 @@ namespace fenteVex
                     ToggleMenuItem(MenuIndices.Configuration, DealerAccessEnabled);
 
                     if (Navigation.NavigationStack.Count < 2 && !DealerAccessEnabled && !DidAskToLogIn)
-                        LoginButton_Click(null, null);
+                        await LoginButton_Click(null, null);
                     else
                         SendDataSetToDB("Diag Only");
                 }
@@ -241,7 +241,7 @@ namespace fenteVex
             
         }
 
-        private async void LoginButton_Click(object sender, EventArgs e)
+        private async Task LoginButton_Click(object sender, EventArgs e)
         {
             DidAskToLogIn = true;
             if (sender == null || ((BaseViewCellModel)sender).Label == (string)Application.Current.Resources["main_login"])
@@ -269,9 +269,9 @@ namespace fenteVex
                             result = new LoginResult(true, CrossSettings.Current.GetValueOrDefault("UserName", null), CrossSettings.Current.GetValueOrDefault("Password", null));
                             isHashed = true;
                             UserDialogs.Instance.ShowLoading($"{(string)Application.Current.Resources["dad_login_progress"]}\n\n{(string)Application.Current.Resources["please_wait"]}");
-                            await Task.Run(() =>
+                            await Task.Run(async () =>
                             {
-                                LoginToDAD(result, isHashed);
+                                await LoginToDAD(result, isHashed);
                             });
                             childPageActive = false;
                         }
@@ -370,14 +370,16 @@ namespace fenteVex
                             throw new InvalidCredentialException();
 
                         var accessLevelTask = connection.GetProductAccessLevel("i-Drive 4", hashedPassword);
-                        accessLevelTask.Wait(3000);
+                        await Task.WhenAny(accessLevelTask, Task.Delay(3000));
 
                         UserDialogs.Instance.HideLoading();
 
                         if (accessLevelTask.IsFaulted)
-                            HandleLoginException(accessLevelTask.Exception);
+                            HandleLoginException(accessLevelTask.Exception.InnerException);
                         else if (accessLevelTask.IsCanceled)
                             UserDialogs.Instance.Alert((string)Application.Current.Resources["dad_unknown"], (string)Application.Current.Resources["dad_error"]);
+                        else if (!accessLevelTask.IsCompleted)
+                            UserDialogs.Instance.Alert((string)Application.Current.Resources["dad_server_timeout"], (string)Application.Current.Resources["dad_error"]);
                         else if (accessLevelTask.Result > 0)
                         {
                             CrossSettings.Current.AddOrUpdateValue("UserName", obj.Value.UserName);
@@ -427,19 +429,19 @@ namespace fenteVex
         {
             if (e is InvalidCredentialException)
             {
-                RemoveCachedCredentials();
                 Device.BeginInvokeOnMainThread(async () =>
                 {
+                    RemoveCachedCredentials();
                     UserDialogs.Instance.HideLoading();
                     await UserDialogs.Instance.AlertAsync((string)Application.Current.Resources["dad_invalid"], (string)Application.Current.Resources["dad_error"]);
-                    LoginButton_Click(null, null);
+                    await LoginButton_Click(null, null);
                 });
             }
             else if (e is System.Security.Authentication.AuthenticationException)
             {
-                RemoveCachedCredentials();
                 Device.BeginInvokeOnMainThread(() =>
                 {
+                    RemoveCachedCredentials();
                     UserDialogs.Instance.HideLoading();
                     UserDialogs.Instance.Alert((string)Application.Current.Resources["dad_not_authenticated"],
                         (string)Application.Current.Resources["dad_error"]);
@@ -496,7 +498,7 @@ namespace fenteVex
         }
 
 
-        private async void LegalButton_Click(object sender, EventArgs e)
+        private async Task LegalButton_Click(object sender, EventArgs e)
         {
             await Navigation.PushAsync(new LegalPage());
         }
