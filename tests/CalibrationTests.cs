@@ -63,6 +63,22 @@ namespace fenteVex.Tests
         }
 
         [Fact]
+        public void LosingTheLinkDuringTheCentreStepAlertsOnceAndReturnsToTheMenu()
+        {
+            SimulatedController controller = Open("tap 3");
+            TestApp.WaitFor("[Begin]");
+            TestApp.Do("press Begin");
+            TestApp.WaitFor("Leave the joystick at rest in the center.");
+            controller.Stop();
+
+            // Both channels report the failure before the first alert is answered.
+            TestApp.WaitFor("Connection Lost");
+            Thread.Sleep(2000);
+            TestApp.Do("ok");
+            TestApp.WaitFor("5. Legal", 10, notBefore: "Connection Lost");
+        }
+
+        [Fact]
         public void SipNPuffCalibrationWritesThePortConfigurationOfItsChannel()
         {
             SimulatedController controller = Open("tap 4");

@@ -147,6 +147,23 @@ namespace fenteVex.Tests
         }
 
         [Fact]
+        public void SipNPuffSettingsAlertOnceWhenTheLinkIsLost()
+        {
+            SimulatedController controller = TestApp.StartConfiguration();
+            TestApp.WaitFor(Loaded);
+            TestApp.Do("tap 9");
+            TestApp.WaitFor("Sip/Puff Range");
+            controller.Stop();
+
+            // Text that does not parse is put back, and that change saves once more.
+            TestApp.Do("type 1 x");
+            TestApp.WaitFor("Connection Lost");
+            Thread.Sleep(2000);
+            TestApp.Do("ok");
+            TestApp.WaitFor("5. Legal", 10, notBefore: "Connection Lost");
+        }
+
+        [Fact]
         public void PowerWheelsWritesTetherSpeedAndProtocolAndListsProtocolsByFirmware()
         {
             SimulatedController controller = TestApp.StartConfiguration();

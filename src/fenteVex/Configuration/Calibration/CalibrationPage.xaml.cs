@@ -857,21 +857,23 @@ namespace fenteVex.Configuration.Calibration
 
         private void HandleDisconnect()
         {
-            // Because device is set to null after the alert, later calls here do nothing.
+            // The first queued report takes the device and clears it, so later reports, queued
+            // or not, do nothing.
             if (device != null)
             {
                 Device.BeginInvokeOnMainThread(async () =>
                 {
+                    briveDor.briveDor lostDevice = device;
+                    device = null;
+                    if (lostDevice == null) return;
                     await UserDialogs.Instance.AlertAsync((string) Application.Current.Resources["comm_failure_message"],
                         (string) Application.Current.Resources["comm_failure_title"]);
                     // The device is disposed at most once, even if another path has already
                     // disposed it.
-                    if (!device.IsDisposed) device.Dispose();
+                    if (!lostDevice.IsDisposed) lostDevice.Dispose();
                     // The app returns to the root page only when there is a stack to unwind.
                     if (Navigation.NavigationStack.Count > 0)
                         await Navigation.PopToRootAsync();
-
-                    device = null;
                 });
             }
         }

@@ -73,16 +73,19 @@ namespace fenteVex.Configuration.Misc
             {
                 Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
                 {
+                    // The first queued handler takes the device, so the device is disposed and
+                    // the alert shown only once, even if several failures queue this handler.
+                    briveDor.briveDor lostDevice = device;
+                    device = null;
+                    if (lostDevice == null)
+                        return;
                     await UserDialogs.Instance.AlertAsync((String)Xamarin.Forms.Application.Current.Resources["comm_failure_message"], (String)Xamarin.Forms.Application.Current.Resources["comm_failure_title"]);
-                    // The device is disposed only once, even if several failures queue this
-                    // handler.
-                    if (!device.IsDisposed)
-                        device.Dispose();
+                    if (!lostDevice.IsDisposed)
+                        lostDevice.Dispose();
                     // Returning to the root leaves the settings page, which has no device to talk
                     // to after this.
                     if (Navigation.NavigationStack.Count > 0)
                         await Navigation.PopToRootAsync();
-                    device = null;
                 });
             }
         }

@@ -71,13 +71,17 @@ namespace fenteVex.Configuration.Misc
                 // worker tasks.
                 Device.BeginInvokeOnMainThread(async () =>
                 {
+                    // Clearing the device first makes a second disconnect report, even one
+                    // already queued, do nothing.
+                    briveDor.briveDor lostDevice = device;
+                    device = null;
+                    if (lostDevice == null)
+                        return;
                     await UserDialogs.Instance.AlertAsync((string)Application.Current.Resources["comm_failure_message"], (string)Application.Current.Resources["comm_failure_title"], null, null);
-                    if (!device.IsDisposed)
-                        device.Dispose();
+                    if (!lostDevice.IsDisposed)
+                        lostDevice.Dispose();
                     if (Navigation.NavigationStack.Count > 0)
                         await Navigation.PopToRootAsync();
-                    // Clearing the device makes a second disconnect report do nothing.
-                    device = null;
                 });
             }
         }
@@ -239,8 +243,9 @@ namespace fenteVex.Configuration.Misc
                 isSavingSettings = true;
                 double timeout_d = 1d;
                 uint timeout;
-                // Text that does not parse reverts to the last value that did, so the timeout
-                // always comes from a parseable number.
+                // Text that does not parse reverts, on the main thread, to the last value that
+                // did, so the timeout always comes from a parseable number; that change of the
+                // text raises its own save.
                 if (double.TryParse(driveTime.Text, out timeout_d))
                 {
                     lastGoodDriveTime = driveTime.Text;
@@ -248,8 +253,8 @@ namespace fenteVex.Configuration.Misc
                 }
                 else
                 {
-                    driveTime.Text = lastGoodDriveTime;
-                    double.TryParse(driveTime.Text, out timeout_d);
+                    Device.BeginInvokeOnMainThread(() => driveTime.Text = lastGoodDriveTime);
+                    double.TryParse(lastGoodDriveTime, out timeout_d);
                     timeout = (uint)(timeout_d * 1000d);
                 }
 
