@@ -197,6 +197,21 @@ namespace fenteVex.Tests
         }
 
         [Fact]
+        public void PowerWheelsSpeedDragWritesOnlyTheSpeed()
+        {
+            SimulatedController controller = TestApp.StartConfiguration();
+            TestApp.WaitFor(Loaded);
+            TestApp.Do("tap 10");
+            TestApp.WaitFor("Tether");
+            controller.Apply("OUTPUT,PROP");
+
+            TestApp.Do("slide 1 40");
+            TestApp.Expect(controller, "SPEED", "4000");
+            Thread.Sleep(1000);
+            Assert.Equal("PROP", controller.Get("OUTPUT"));
+        }
+
+        [Fact]
         public void FactoryResetRestoresTheDefaultsOnlyWhenConfirmed()
         {
             SimulatedController controller = TestApp.StartConfiguration();

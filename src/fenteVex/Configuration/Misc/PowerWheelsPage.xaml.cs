@@ -93,23 +93,22 @@ namespace fenteVex.Configuration.Misc
         async Task SetupPage()
         {
             // get briveDor data on a background thread
+            bool loaded = false;
             Task.Run(async () =>
             {
                 try
                 {
                     await device.SetMode(Mode.CONFIG);
-                    // fwVer is read after the background work, so if this step fails the
-                    // continuation still runs and fwVer may be null when the protocol list is
-                    // built.
                     fwVer = await device.GetFirmwareVersion();
                     isTethered = await device.GetTether();
                     selectedProtocol = await device.GetProtocol();
                     var speed = await device.GetSpeed();
-                    // The device reports speed as a percentage cast to int and divided by 100, so
-                    // a reading of 75 becomes 0.75; SetPWSettings multiplies the slider value by
-                    // 100 on the way back.
+                    // The device keeps speed in hundredths of a percent and the slider shows whole
+                    // percent, so a reading of 7500 becomes 75; SetPWSettings multiplies the slider
+                    // value by 100 on the way back.
                     Speed = ((int)speed) / 100f;
                     currentiDriveProtocol = await device.GetProtocol();
+                    loaded = true;
                 }
                 catch (Exception e)
                 {
@@ -122,6 +121,9 @@ namespace fenteVex.Configuration.Misc
                 }
             }).ContinueWith(t =>
             {   //Back on the UI thread
+                // Nothing is built from a read that failed; HandleDisconnect leaves the page.
+                if (!loaded)
+                    return;
                 tetherView = new SwitchCellModel
                 {
                     Label = (String)Xamarin.Forms.Application.Current.Resources["pw_tether"],
@@ -253,15 +255,23 @@ namespace fenteVex.Configuration.Misc
             {
                 Task.Run(async () =>
                 {
-                    // A tether change of any property writes the tether; speed is written only
-                    // once a drag completes; every other sender, including speed changes mid-drag,
-                    // falls through to SetProtocol.
-                    if (sender == tetherView)
-                        await device.SetTether(tetherView.IsToggled);
-                    else if (sender == speedView && (String)e.PropertyName == "DragCompleted" && speedView.DragCompleted)
-                        await device.SetSpeed((PositivePercentage)(int)(speedView.UpperValue * 100));
-                    else
-                        await device.SetProtocol(selectedProtocol);
+                    try
+                    {
+                        // A tether change of any property writes the tether; speed is written only
+                        // once a drag completes, and speed changes mid-drag write nothing; every
+                        // other sender falls through to SetProtocol.
+                        if (sender == tetherView)
+                            await device.SetTether(tetherView.IsToggled);
+                        else if (sender == speedView && (String)e.PropertyName == "DragCompleted" && speedView.DragCompleted)
+                            await device.SetSpeed((PositivePercentage)(int)(speedView.UpperValue * 100));
+                        else if (sender != speedView)
+                            await device.SetProtocol(selectedProtocol);
+                    }
+                    catch (Exception ex)
+                    {
+                        if (ex is TimeoutException || ex is InvalidOperationException)
+                            HandleDisconnect();
+                    }
                 });
             }
         }
@@ -271,7 +281,7 @@ namespace fenteVex.Configuration.Misc
             RangeSlider rangeSlider = sender as RangeSlider;
             Task.Run(async () =>
             {
-                // Uses the same scale as SetPWSettings: a slider value of 0.75 is sent as 75.
+                // Uses the same scale as SetPWSettings: a slider value of 75 is sent as 7500.
                 await device.SetSpeed((PositivePercentage)(int)(rangeSlider.UpperValue * 100));
             });
         }
