@@ -173,8 +173,8 @@ namespace fenteVex.Configuration.Calibration
 
                         await calibrationTask;
                         // The device reports ENABLED only after it has finished its own multi-tap
-                        // calibration. Any other state is treated as a failure.
-                        calStep = mt.State == MultiTapState.ENABLED ? CalibrationStep.MultiTapComplete : CalibrationStep.Error;
+                        // calibration. Any other state, or no reading at all, is treated as a failure.
+                        calStep = mt?.State == MultiTapState.ENABLED ? CalibrationStep.MultiTapComplete : CalibrationStep.Error;
                         // Calling the handler again with a null sender runs the step just chosen
                         // without advancing calStep.
                         NextButton_Clicked(null, null);
@@ -809,7 +809,7 @@ namespace fenteVex.Configuration.Calibration
                 {
                     // Each accepted reading overwrites the limit, so the stored value is the last
                     // one past the threshold, not necessarily the extreme one.
-                    if (calStep == CalibrationStep.Sip)
+                    if (startStep == CalibrationStep.Sip)
                     {
                         portConfFR.DeadBandLow =
                             (int) ((portConfFR.Center - 0.125 * (portConfFR.Center - currentCal)));
@@ -851,7 +851,7 @@ namespace fenteVex.Configuration.Calibration
             catch (Exception e)
             {
                 if (e is TimeoutException) HandleDisconnect();
-                else if (e is InvalidOperationException) mt.State = MultiTapState.DISABLED;
+                else if (e is InvalidOperationException && mt != null) mt.State = MultiTapState.DISABLED;
             }
         }
 
