@@ -88,8 +88,9 @@ namespace fenteVex.Configuration.Misc
 
         private async Task SetupPage()
         {
-            // The device is read on a worker thread and the rows are built back on the UI context.
-            // If reading fails, the continuation still runs with whatever was loaded.
+            // The device is read on a worker thread and the rows are built back on the UI context,
+            // only when reading succeeded.
+            bool loaded = false;
             Task.Run(async () =>
             {
                 try
@@ -102,6 +103,7 @@ namespace fenteVex.Configuration.Misc
                     // that assignment must exist.
                     snpCh = assignments.IndexOfAssignment(briveDor.ChannelAssignment.SIPNPUFF).Value;
                     snpPortConf = await device.GetPortConfiguration(snpCh);
+                    loaded = true;
                 }
                 catch (Exception e)
                 {
@@ -112,9 +114,11 @@ namespace fenteVex.Configuration.Misc
                 }
             }).ContinueWith(t =>
             {
-                // The device stores milliseconds, and the entry shows whole seconds by integer
-                // division; for example, 2500 ms is shown as "2".
-                lastGoodDriveTime = string.Format("{0}", SNP.LatchTimeout_ms / 1000u);
+                if (!loaded)
+                    return;
+                // The device stores milliseconds, and the entry shows seconds; for example,
+                // 2500 ms is shown as "2.5".
+                lastGoodDriveTime = string.Format("{0}", SNP.LatchTimeout_ms / 1000d);
                 latchEnable = new SwitchCellModel { Label = (string)Application.Current.Resources["snp_latch_enable"], IsToggled = SNP.LatchEnabled };
                 driveTime = new NumericEntryCellModel { Label = (string)Application.Current.Resources["snp_latch_time"], Text = lastGoodDriveTime };
                 propEnable = new SwitchCellModel { Label = (string)Application.Current.Resources["snp_propfr"], IsToggled = SNP.PropForwardReverseEnabled };
@@ -249,13 +253,13 @@ namespace fenteVex.Configuration.Misc
                 if (double.TryParse(driveTime.Text, out timeout_d))
                 {
                     lastGoodDriveTime = driveTime.Text;
-                    timeout = (uint)(timeout_d * 1000d);
+                    timeout = (uint)Math.Round(timeout_d * 1000d);
                 }
                 else
                 {
                     Device.BeginInvokeOnMainThread(() => driveTime.Text = lastGoodDriveTime);
                     double.TryParse(lastGoodDriveTime, out timeout_d);
-                    timeout = (uint)(timeout_d * 1000d);
+                    timeout = (uint)Math.Round(timeout_d * 1000d);
                 }
 
                 // At least one drive mode must stay on. The switch just turned off is turned back
@@ -306,7 +310,9 @@ namespace fenteVex.Configuration.Misc
                     if (ex is TimeoutException || ex is InvalidOperationException)
                         HandleDisconnect();
                 }
-                isSavingSettings = false;
+                // A superseded save leaves the flag to the newer save still running.
+                if (!token.IsCancellationRequested)
+                    isSavingSettings = false;
             }
             catch (TaskCanceledException)
             {
