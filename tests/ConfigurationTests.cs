@@ -175,6 +175,23 @@ namespace fenteVex.Tests
         }
 
         [Fact]
+        public void SipNPuffSettingsAlertOnceWhenTheLinkIsLost()
+        {
+            SimulatedController controller = TestApp.StartConfiguration();
+            TestApp.WaitFor(Loaded);
+            TestApp.Do("tap 9");
+            TestApp.WaitFor("Sip/Puff Range");
+            controller.Stop();
+
+            // Text that does not parse is put back, and that change saves once more.
+            TestApp.Do("type 1 x");
+            TestApp.WaitFor("Connection Lost");
+            Thread.Sleep(2000);
+            TestApp.Do("ok");
+            TestApp.WaitFor("5. Legal", 10, notBefore: "Connection Lost");
+        }
+
+        [Fact]
         public void PowerWheelsWritesTetherSpeedAndProtocolAndListsProtocolsByFirmware()
         {
             SimulatedController controller = TestApp.StartConfiguration();
@@ -205,6 +222,21 @@ namespace fenteVex.Tests
             page = TestApp.WaitFor("Tether");
             Assert.DoesNotContain("Output Protocol", page);
             Assert.Contains("1. Tether | <switch 1: on>", page);
+        }
+
+        [Fact]
+        public void PowerWheelsSpeedDragWritesOnlyTheSpeed()
+        {
+            SimulatedController controller = TestApp.StartConfiguration();
+            TestApp.WaitFor(Loaded);
+            TestApp.Do("tap 10");
+            TestApp.WaitFor("Tether");
+            controller.Apply("OUTPUT,PROP");
+
+            TestApp.Do("slide 1 40");
+            TestApp.Expect(controller, "SPEED", "4000");
+            Thread.Sleep(1000);
+            Assert.Equal("PROP", controller.Get("OUTPUT"));
         }
 
         [Fact]

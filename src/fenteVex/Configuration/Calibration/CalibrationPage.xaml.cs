@@ -173,8 +173,8 @@ namespace fenteVex.Configuration.Calibration
 
                         await calibrationTask;
                         // The device reports ENABLED only after it has finished its own multi-tap
-                        // calibration. Any other state is treated as a failure.
-                        calStep = mt.State == MultiTapState.ENABLED ? CalibrationStep.MultiTapComplete : CalibrationStep.Error;
+                        // calibration. Any other state, or no reading at all, is treated as a failure.
+                        calStep = mt?.State == MultiTapState.ENABLED ? CalibrationStep.MultiTapComplete : CalibrationStep.Error;
                         // Calling the handler again with a null sender runs the step just chosen
                         // without advancing calStep.
                         NextButton_Clicked(null, null);
@@ -809,7 +809,7 @@ namespace fenteVex.Configuration.Calibration
                 {
                     // Each accepted reading overwrites the limit, so the stored value is the last
                     // one past the threshold, not necessarily the extreme one.
-                    if (calStep == CalibrationStep.Sip)
+                    if (startStep == CalibrationStep.Sip)
                     {
                         portConfFR.DeadBandLow =
                             (int) ((portConfFR.Center - 0.125 * (portConfFR.Center - currentCal)));
@@ -851,27 +851,29 @@ namespace fenteVex.Configuration.Calibration
             catch (Exception e)
             {
                 if (e is TimeoutException) HandleDisconnect();
-                else if (e is InvalidOperationException) mt.State = MultiTapState.DISABLED;
+                else if (e is InvalidOperationException && mt != null) mt.State = MultiTapState.DISABLED;
             }
         }
 
         private void HandleDisconnect()
         {
-            // Because device is set to null after the alert, later calls here do nothing.
+            // The first queued report takes the device and clears it, so later reports, queued
+            // or not, do nothing.
             if (device != null)
             {
                 Device.BeginInvokeOnMainThread(async () =>
                 {
+                    briveDor.briveDor lostDevice = device;
+                    device = null;
+                    if (lostDevice == null) return;
                     await UserDialogs.Instance.AlertAsync((string) Application.Current.Resources["comm_failure_message"],
                         (string) Application.Current.Resources["comm_failure_title"]);
                     // The device is disposed at most once, even if another path has already
                     // disposed it.
-                    if (!device.IsDisposed) device.Dispose();
+                    if (!lostDevice.IsDisposed) lostDevice.Dispose();
                     // The app returns to the root page only when there is a stack to unwind.
                     if (Navigation.NavigationStack.Count > 0)
                         await Navigation.PopToRootAsync();
-
-                    device = null;
                 });
             }
         }

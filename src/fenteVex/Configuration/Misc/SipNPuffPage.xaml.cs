@@ -71,21 +71,26 @@ namespace fenteVex.Configuration.Misc
                 // worker tasks.
                 Device.BeginInvokeOnMainThread(async () =>
                 {
+                    // Clearing the device first makes a second disconnect report, even one
+                    // already queued, do nothing.
+                    briveDor.briveDor lostDevice = device;
+                    device = null;
+                    if (lostDevice == null)
+                        return;
                     await UserDialogs.Instance.AlertAsync((string)Application.Current.Resources["comm_failure_message"], (string)Application.Current.Resources["comm_failure_title"], null, null);
-                    if (!device.IsDisposed)
-                        device.Dispose();
+                    if (!lostDevice.IsDisposed)
+                        lostDevice.Dispose();
                     if (Navigation.NavigationStack.Count > 0)
                         await Navigation.PopToRootAsync();
-                    // Clearing the device makes a second disconnect report do nothing.
-                    device = null;
                 });
             }
         }
 
         private async Task SetupPage()
         {
-            // The device is read on a worker thread and the rows are built back on the UI context.
-            // If reading fails, the continuation still runs with whatever was loaded.
+            // The device is read on a worker thread and the rows are built back on the UI context,
+            // only when reading succeeded.
+            bool loaded = false;
             Task.Run(async () =>
             {
                 try
@@ -98,6 +103,7 @@ namespace fenteVex.Configuration.Misc
                     // that assignment must exist.
                     snpCh = assignments.IndexOfAssignment(briveDor.ChannelAssignment.SIPNPUFF).Value;
                     snpPortConf = await device.GetPortConfiguration(snpCh);
+                    loaded = true;
                 }
                 catch (Exception e)
                 {
@@ -108,9 +114,11 @@ namespace fenteVex.Configuration.Misc
                 }
             }).ContinueWith(t =>
             {
-                // The device stores milliseconds, and the entry shows whole seconds by integer
-                // division; for example, 2500 ms is shown as "2".
-                lastGoodDriveTime = string.Format("{0}", SNP.LatchTimeout_ms / 1000u);
+                if (!loaded)
+                    return;
+                // The device stores milliseconds, and the entry shows seconds; for example,
+                // 2500 ms is shown as "2.5".
+                lastGoodDriveTime = string.Format("{0}", SNP.LatchTimeout_ms / 1000d);
                 latchEnable = new SwitchCellModel { Label = (string)Application.Current.Resources["snp_latch_enable"], IsToggled = SNP.LatchEnabled };
                 driveTime = new NumericEntryCellModel { Label = (string)Application.Current.Resources["snp_latch_time"], Text = lastGoodDriveTime };
                 propEnable = new SwitchCellModel { Label = (string)Application.Current.Resources["snp_propfr"], IsToggled = SNP.PropForwardReverseEnabled };
@@ -239,18 +247,19 @@ namespace fenteVex.Configuration.Misc
                 isSavingSettings = true;
                 double timeout_d = 1d;
                 uint timeout;
-                // Text that does not parse reverts to the last value that did, so the timeout
-                // always comes from a parseable number.
+                // Text that does not parse reverts, on the main thread, to the last value that
+                // did, so the timeout always comes from a parseable number; that change of the
+                // text raises its own save.
                 if (double.TryParse(driveTime.Text, out timeout_d))
                 {
                     lastGoodDriveTime = driveTime.Text;
-                    timeout = (uint)(timeout_d * 1000d);
+                    timeout = (uint)Math.Round(timeout_d * 1000d);
                 }
                 else
                 {
-                    driveTime.Text = lastGoodDriveTime;
-                    double.TryParse(driveTime.Text, out timeout_d);
-                    timeout = (uint)(timeout_d * 1000d);
+                    Device.BeginInvokeOnMainThread(() => driveTime.Text = lastGoodDriveTime);
+                    double.TryParse(lastGoodDriveTime, out timeout_d);
+                    timeout = (uint)Math.Round(timeout_d * 1000d);
                 }
 
                 // At least one drive mode must stay on. The switch just turned off is turned back
@@ -301,7 +310,9 @@ namespace fenteVex.Configuration.Misc
                     if (ex is TimeoutException || ex is InvalidOperationException)
                         HandleDisconnect();
                 }
-                isSavingSettings = false;
+                // A superseded save leaves the flag to the newer save still running.
+                if (!token.IsCancellationRequested)
+                    isSavingSettings = false;
             }
             catch (TaskCanceledException)
             {
