@@ -145,8 +145,8 @@ namespace fenteVex.Tests
                 var reported = new TaskCompletionSource<bool>();
                 connection.OnConnectionStatusChanged += (s, e) => reported.TrySetResult(e.IsConnected);
                 controller.Stop(19);
-                Assert.True(reported.Task.Wait(5000), "no disconnect reported");
-                Assert.False(reported.Task.Result);
+                Assert.Same(reported.Task, await Task.WhenAny(reported.Task, Task.Delay(5000)));
+                Assert.False(await reported.Task);
             }
         }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Ralvotor.Connectivity.DAD;
 using Ralvotor.Connectivity.TOKEN;
 using Stubs;
 using Xunit;
@@ -137,6 +138,28 @@ namespace fenteVex.Tests
             WaitForDataSets(seen, "Diag Only", 1);
             Thread.Sleep(1000);
             Assert.Null(Settings()["LastDataStr"]);
+        }
+
+        [Fact]
+        public async Task AfterTheServerDroppedTheLinkSetupConnectsAfresh()
+        {
+            TestApp.StartServer();
+            using (var dad = new DADConnection())
+            {
+                dad.Setup();
+                TestApp.Server.Stop();
+                TestApp.Server.Start(Path.Combine(TestApp.Dir, "server.pem"));
+                // A request on the dropped link fails
+                await Assert.ThrowsAnyAsync<Exception>(async () =>
+                {
+                    for (int i = 0; i < 3; i++)
+                        await dad.ValidateCredentials(TestApp.Dealer, TestApp.Password, false);
+                });
+
+                dad.CloseConnection();
+                dad.Setup();
+                Assert.NotEmpty(await dad.ValidateCredentials(TestApp.Dealer, TestApp.Password, false));
+            }
         }
 
         [Fact]
