@@ -94,6 +94,7 @@ namespace fenteVex.Configuration.Calibration
             zoneBar.IsVisible = false;
             
             nextButton.Text = (string) Application.Current.Resources["bt_begin"];
+            nextButton.Clicked -= NextButton_Clicked;
             nextButton.Clicked += NextButton_Clicked;
 
             string introText = null;

@@ -17,9 +17,10 @@ namespace fenteVex.Configuration.Calibration
 			set
 			{
 				// Checked against the current maximum, so set MaxValue first when raising both
-				// bounds. Value is not rechecked here.
+				// bounds. A Value below the new minimum moves up to it.
 				if (value > this.maxValue) throw new ArgumentOutOfRangeException("MinValue", value, "Value may not be greater than MaxValue.");
 				this.minValue = value;
+				if (this.value < value) this.value = value;
 				this.UpdateZones();
 			}
 		}
@@ -34,6 +35,8 @@ namespace fenteVex.Configuration.Calibration
 			{
 				if (value < this.minValue) throw new ArgumentOutOfRangeException("MaxValue", value, "Value may not be less than MinValue.");
 				this.maxValue = value;
+				// A Value above the new maximum moves down to it.
+				if (this.value > value) this.value = value;
 				this.UpdateZones();
 			}
 		}

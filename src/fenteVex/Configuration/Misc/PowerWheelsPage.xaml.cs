@@ -124,6 +124,8 @@ namespace fenteVex.Configuration.Misc
                 // Nothing is built from a read that failed; HandleDisconnect leaves the page.
                 if (!loaded)
                     return;
+                // The groups of an earlier appearance are replaced, not repeated.
+                Items.Clear();
                 tetherView = new SwitchCellModel
                 {
                     Label = (String)Xamarin.Forms.Application.Current.Resources["pw_tether"],
@@ -193,8 +195,8 @@ namespace fenteVex.Configuration.Misc
                         };
                         protocolHeader.Add(cell);
                     }
-                    // The handler is added each time the page appears and the list is built, as
-                    // are the groups in Items.
+                    // The handler is added once, however often the page appears and the list is built.
+                    List.ItemSelected -= List_ItemSelected;
                     List.ItemSelected += List_ItemSelected;
                     Items.Add(protocolHeader);
                 }
