@@ -66,9 +66,9 @@ namespace Android.Bluetooth.LE
         /// </summary>
         internal void Advertised(IGattPeripheral peripheral)
         {
-            ScanCallback[] running;
+            List<ScanCallback> running;
             lock (scanning)
-                running = new List<ScanCallback>(scanning).ToArray();
+                running = new List<ScanCallback>(scanning);
             foreach (ScanCallback callback in running)
                 Report(callback, new[] { peripheral });
         }
