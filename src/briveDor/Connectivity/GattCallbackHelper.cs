@@ -102,13 +102,13 @@ namespace briveDor.Connectivity
                     var buffer = characteristic.GetValue().Select(b => (sbyte)b).ToArray();
 
                     // deconstruct chair vector
-                    var reclineVelocity = new Percentage(buffer[0]);
-                    var backAdjustVelocity = new Percentage(buffer[1]);
+                    var x = new Percentage(buffer[0]);
+                    var y = new Percentage(buffer[1]);
                     // The flags are compared as signed values, so only 0x01 to 0x7F read as true;
                     // 0x80 to 0xFF are negative and read as false.
-                    var vectorControlEnabled = buffer[2] > 0x00;
-                    var mouseVectorControlEnabled = buffer[3] > 0x00;
-                    ChairVector chairData = new ChairVector(reclineVelocity, backAdjustVelocity, vectorControlEnabled, mouseVectorControlEnabled);
+                    var mode = buffer[2] > 0x00;
+                    var safetyStop = buffer[3] > 0x00;
+                    ChairVector chairData = new ChairVector(x, y, mode, safetyStop);
 
                     if (parent.OnChairVectorChanged != null)
                         parent.OnChairVectorChanged.Invoke(this, new ChairEventArgs(chairData));
@@ -151,11 +151,11 @@ namespace briveDor.Connectivity
                     var buffer = characteristic.GetValue().Select(b => (sbyte)b).ToArray();
 
                     // deconstruct chair vector
-                    var reclineVelocity = new Percentage(buffer[0]);
-                    var backAdjustVelocity = new Percentage(buffer[1]);
-                    var vectorControlEnabled = buffer[2] > 0x00;
-                    var mouseVectorControlEnabled = buffer[3] > 0x00;
-                    ChairVector chairData = new ChairVector(reclineVelocity, backAdjustVelocity, vectorControlEnabled, mouseVectorControlEnabled);
+                    var x = new Percentage(buffer[0]);
+                    var y = new Percentage(buffer[1]);
+                    var mode = buffer[2] > 0x00;
+                    var safetyStop = buffer[3] > 0x00;
+                    ChairVector chairData = new ChairVector(x, y, mode, safetyStop);
 
                     parent.OnChairVectorChanged.Invoke(this, new ChairEventArgs(chairData));
                 }

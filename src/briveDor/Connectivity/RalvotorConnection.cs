@@ -127,12 +127,12 @@ namespace Ralvotor.Connectivity
         {
             try
             {
-                byte[] messsage = Encoding.UTF8.GetBytes(message);
+                byte[] messageBytes = Encoding.UTF8.GetBytes(message);
                 string readString = "";
                 sslStream.ReadTimeout = TimeoutRXTX;
                 sslStream.WriteTimeout = TimeoutRXTX;
 
-                await sslStream.WriteAsync(messsage, 0, messsage.Length);
+                await sslStream.WriteAsync(messageBytes, 0, messageBytes.Length);
                 await sslStream.FlushAsync();
 
                 readString = await ReadMessage(sslStream);

@@ -164,7 +164,7 @@ namespace briveDor.Connectivity
                 throw new InvalidOperationException("You must use GetPortConfiguration because the channel number must be specified.");
 
             byte[] cmd = api.CreateGetParamSetCmd(name);
-            T ps = await SendAndWait<T>(cmd).ConfigureAwait(false); ;
+            T ps = await SendAndWait<T>(cmd).ConfigureAwait(false);
 
             return ps;
         }
@@ -225,7 +225,7 @@ namespace briveDor.Connectivity
         public async Task<bool> UpdateFirmware(byte[] firmwareImage)
         {
             // Firmware image is padded to a multiple of 512
-            paddedFirmwareImage = new byte[((firmwareImage.Length/512 + 1) * 512)];
+            paddedFirmwareImage = new byte[((firmwareImage.Length/FirmwareUpdateParamSet.BLOCK_SIZE + 1) * FirmwareUpdateParamSet.BLOCK_SIZE)];
             Array.Copy(firmwareImage, paddedFirmwareImage, firmwareImage.Length);
             currFWBlock = 0;
 
@@ -253,7 +253,7 @@ namespace briveDor.Connectivity
         }
         #endregion;
 
-        #region Private Methods"
+        #region Private Methods
         /// <summary>
         /// Sends cmd and waits for a reply of type T, resending after each timeout up to NUM_TRIES
         /// times. A NACK raises NackException. Running out of tries, or an
