@@ -219,8 +219,7 @@ namespace fenteVex.Configuration {
 
         private void Model_PropertyChanged(object sender, PropertyChangedEventArgs e) {
             if(e != null && !string.IsNullOrEmpty(e.PropertyName)) {
-                string propertyName;
-                switch((propertyName = e.PropertyName)) {
+                switch(e.PropertyName) {
                     case "JoyPresent":
                         break;
                 }
@@ -426,7 +425,7 @@ namespace fenteVex.Configuration {
             Task.Run(async () => {
                 try {
                     var assignments = await device.GetChannelAssignments();
-                    model.Voltage = (uint)(decimal)(briveDor.Parameters.LimitedRangeInt)await device.GetSystemVoltage();
+                    model.Voltage = (uint)(decimal)await device.GetSystemVoltage();
                     // Assignments and voltage are read before the device is switched into config
                     // mode.
                     await device.SetMode(Mode.CONFIG);

@@ -36,10 +36,10 @@ namespace fenteVex.Configuration {
                     // The calibration flags only change when the voltage crosses 10000, so they
                     // are re-raised only then. For example, 9999 to 10000 raises them, but 12000
                     // to 11000 does not.
-                    var RaiseAll = (voltage >= 10000u && value < 10000u) || (value >= 10000u && voltage < 10000u);
+                    var raiseAll = (voltage >= 10000u && value < 10000u) || (value >= 10000u && voltage < 10000u);
                     voltage = value;
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Voltage)));
-                    if (RaiseAll) {
+                    if (raiseAll) {
                         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CalibrationEnabled)));
                         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(JoyCalibrationEnabled)));
                         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SNPCalibrationEnabled)));

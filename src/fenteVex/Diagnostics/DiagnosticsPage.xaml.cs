@@ -98,7 +98,7 @@ namespace fenteVex.Diagnostics
                     await this.device.SetMode(Mode.RUN);
                     this.isChairInRun = true;
                 }
-                catch (briveDor.Connectivity.NackException nacke)
+                catch (briveDor.Connectivity.NackException)
                 {
                     this.isChairInRun = false;
                 }
@@ -185,7 +185,7 @@ namespace fenteVex.Diagnostics
                             await Navigation.PopAsync();
                     });
                 }
-                catch (briveDor.Connectivity.NackException nacke)
+                catch (briveDor.Connectivity.NackException)
                 {
                     Device.BeginInvokeOnMainThread(async () =>
                     {
@@ -208,7 +208,7 @@ namespace fenteVex.Diagnostics
         {
             int failCount = 0;
             int numCircles = 0;
-            briveDor.Parameters.Percentage Zero = 0, Max = 10000, Min = -10000;
+            briveDor.Parameters.Percentage Zero = 0, Max = briveDor.Parameters.Percentage.Max, Min = briveDor.Parameters.Percentage.Min;
             Mapped m = new Mapped(Zero, Zero);
             Stopwatch w = new Stopwatch();
             while (numCircles < 2 && this.shouldReadDiagnostics)
@@ -430,7 +430,7 @@ namespace fenteVex.Diagnostics
                                             this.diagnosticsCancel.Token.ThrowIfCancellationRequested();
                                             isChairInRun = true;
                                         }
-                                        catch (briveDor.Connectivity.NackException nacke)
+                                        catch (briveDor.Connectivity.NackException)
                                         {
                                             isChairInRun = false;
                                         }
@@ -535,8 +535,8 @@ namespace fenteVex.Diagnostics
             // Each direction lights one chevron per 2000 units, rounded up and capped at
             // NUM_CHEVRONS. For example, 10000 gives 5, 3000 gives ceil(1.5) = 2, 1 gives 1, and 0
             // gives 0. Values past ±10000 still cap at 5.
-            int yStrength = Math.Min(5, (int) Math.Ceiling(Math.Abs((int) mapped.ForwardReverse / 2000.0)));
-            int xStrength = Math.Min(5, (int) Math.Ceiling(Math.Abs((int) mapped.LeftRight / 2000.0)));
+            int yStrength = Math.Min(NUM_CHEVRONS, (int) Math.Ceiling(Math.Abs((int) mapped.ForwardReverse / 2000.0)));
+            int xStrength = Math.Min(NUM_CHEVRONS, (int) Math.Ceiling(Math.Abs((int) mapped.LeftRight / 2000.0)));
 
             Device.BeginInvokeOnMainThread(() =>
             {

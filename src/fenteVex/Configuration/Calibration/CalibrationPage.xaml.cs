@@ -570,7 +570,7 @@ namespace fenteVex.Configuration.Calibration
             // Each channel is sampled for STEP_TIME_ms / 2. With both channels the stopwatch runs
             // for 10000 ms, and with one it runs for 5000 ms. Progress is elapsed / duration, so
             // 2500 ms with one channel shows 0.5.
-            uint duration_ms = (uint) (calChannelFR.HasValue && calChannelLR.HasValue ? STEP_TIME_ms : STEP_TIME_ms / 2);
+            uint duration_ms = calChannelFR.HasValue && calChannelLR.HasValue ? STEP_TIME_ms : STEP_TIME_ms / 2;
 
             Task.Run(async () =>
             {
@@ -581,7 +581,7 @@ namespace fenteVex.Configuration.Calibration
                         // The worker keeps its own task: the loop below clears currentCal once it
                         // sees this one finished. The centre is not stored once the page has gone.
                         Task<SensorVoltage> cal = currentCal = SensorVoltageCalibrator.Calibrate(device, calChannelFR.Value,
-                            (uint) STEP_TIME_ms / 2);
+                            STEP_TIME_ms / 2);
                         SensorVoltage result = await cal;
                         if (result != null && shouldCalibrate)
                             portConfFR.Center = result;
@@ -623,7 +623,7 @@ namespace fenteVex.Configuration.Calibration
                 {
                     try
                     {
-                        Task<SensorVoltage> cal = currentCal = SensorVoltageCalibrator.Calibrate(device, calChannelLR.Value, (uint) STEP_TIME_ms / 2);
+                        Task<SensorVoltage> cal = currentCal = SensorVoltageCalibrator.Calibrate(device, calChannelLR.Value, STEP_TIME_ms / 2);
                         SensorVoltage result = await cal;
                         if (result != null && shouldCalibrate)
                             portConfLR.Center = result;
@@ -778,12 +778,9 @@ namespace fenteVex.Configuration.Calibration
             {
                 // Begin calibration
                 
-                Task<SensorVoltage> cal;
                 try
                 {
-                    cal = SensorVoltageCalibrator.Calibrate(device, calChannelFR.Value, SNP_TIME_ms);
-                    SensorVoltage result = await cal;
-                    currentCal = result;
+                    currentCal = await SensorVoltageCalibrator.Calibrate(device, calChannelFR.Value, SNP_TIME_ms);
                 }
                 catch (CalibrationFailedException e)
                 {

@@ -144,7 +144,7 @@ namespace fenteVex.Configuration.Misc
                 switchView = new SwitchCellModel
                 {
                     Label = (string)Application.Current.Resources["mt_toggle"],
-                    IsToggled = (mt.State == MultiTapState.ENABLED ? true : false)
+                    IsToggled = mt.State == MultiTapState.ENABLED
                 };
 
                 switchView.PropertyChanged += SetDoubleTapSettings;
@@ -215,7 +215,7 @@ namespace fenteVex.Configuration.Misc
                         // including from updating the model, are ignored and not sent again.
                         isSettingValues = true;
 
-                        mt.State = (switchView.IsToggled == true) ? MultiTapState.ENABLED : MultiTapState.DISABLED;
+                        mt.State = switchView.IsToggled ? MultiTapState.ENABLED : MultiTapState.DISABLED;
                         // Slider values are in seconds; e.g. 1.234 sec becomes 1234 ms.
                         InputValue = inputView.UpperValue * 1000;
                         OutputValue = outputView.UpperValue * 1000;
@@ -230,7 +230,7 @@ namespace fenteVex.Configuration.Misc
                         {
                             // These three exception types are treated as a lost link; any other
                             // failure keeps the page usable.
-                            var disconnectingException = (ex is TimeoutException || ex is NackException || ex is System.InvalidOperationException) ? true : false;
+                            var disconnectingException = ex is TimeoutException || ex is NackException || ex is System.InvalidOperationException;
 
                             if (disconnectingException)
                             {
@@ -272,7 +272,7 @@ namespace fenteVex.Configuration.Misc
 
             isSettingValues = true;
 
-            mt.State = (switchView.IsToggled == true) ? MultiTapState.ENABLED : MultiTapState.DISABLED;
+            mt.State = switchView.IsToggled ? MultiTapState.ENABLED : MultiTapState.DISABLED;
 
             // Seconds to milliseconds, as in SetDoubleTapSettings.
             InputValue = rangeSlider.UpperValue * 1000;
@@ -306,7 +306,7 @@ namespace fenteVex.Configuration.Misc
 
             isSettingValues = true;
 
-            mt.State = (switchView.IsToggled == true) ? MultiTapState.ENABLED : MultiTapState.DISABLED;
+            mt.State = switchView.IsToggled ? MultiTapState.ENABLED : MultiTapState.DISABLED;
             // Seconds to milliseconds, as in SetDoubleTapSettings.
             OutputValue = rangeSlider.UpperValue * 1000;
 

@@ -264,7 +264,7 @@ namespace fenteVex.Configuration.Misc
                         // other sender falls through to SetProtocol.
                         if (sender == tetherView)
                             await device.SetTether(tetherView.IsToggled);
-                        else if (sender == speedView && (String)e.PropertyName == "DragCompleted" && speedView.DragCompleted)
+                        else if (sender == speedView && e.PropertyName == "DragCompleted" && speedView.DragCompleted)
                             await device.SetSpeed((PositivePercentage)(int)(speedView.UpperValue * 100));
                         else if (sender != speedView)
                             await device.SetProtocol(selectedProtocol);

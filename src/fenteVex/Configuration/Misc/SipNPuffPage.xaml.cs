@@ -21,8 +21,8 @@ namespace fenteVex.Configuration.Misc
         private SwitchCellModel latchEnable;
         private SwitchCellModel propEnable;
         private SwitchCellModel beepEnable;
-        private StackedSliderViewCellModel rampView;
-        private StackedSliderViewCellModel longHardView;
+        private StackedSliderViewCellModel hardDetectView;
+        private StackedSliderViewCellModel longDetectView;
         private StackedSliderViewCellModel sipView;
         private RangeSlider sipSlider;
         private RangeSlider puffSlider;
@@ -124,7 +124,7 @@ namespace fenteVex.Configuration.Misc
                 propEnable = new SwitchCellModel { Label = (string)Application.Current.Resources["snp_propfr"], IsToggled = SNP.PropForwardReverseEnabled };
                 beepEnable = new SwitchCellModel { Label = (string)Application.Current.Resources["snp_beep"], IsToggled = enableBeeping };
                 chairView = new BaseViewCellModel { Label = (string)Application.Current.Resources["snp_chair_speed"] };
-                rampView = new StackedSliderViewCellModel
+                hardDetectView = new StackedSliderViewCellModel
                 {
                     Label = (string)Application.Current.Resources["snp_hard_time"],
                     HideLowerThumb = true,
@@ -135,7 +135,7 @@ namespace fenteVex.Configuration.Misc
                     ShowThumbText = true,
                     TextFormat = "0.00sec"
                 };
-                longHardView = new StackedSliderViewCellModel
+                longDetectView = new StackedSliderViewCellModel
                 {
                     Label = (string)Application.Current.Resources["snp_long_time"],
                     HideLowerThumb = true,
@@ -166,8 +166,8 @@ namespace fenteVex.Configuration.Misc
                 propEnable.PropertyChanged += ViewCell_PropertyChanged;
                 driveTime.PropertyChanged += ViewCell_PropertyChanged;
                 beepEnable.PropertyChanged += ViewCell_PropertyChanged;
-                rampView.PropertyChanged += ViewCell_PropertyChanged;
-                longHardView.PropertyChanged += ViewCell_PropertyChanged;
+                hardDetectView.PropertyChanged += ViewCell_PropertyChanged;
+                longDetectView.PropertyChanged += ViewCell_PropertyChanged;
                 sipView.PropertyChanged += ViewCell_PropertyChanged;
 
                 Items.Add(latchEnable);
@@ -175,8 +175,8 @@ namespace fenteVex.Configuration.Misc
                 Items.Add(driveTime);
                 Items.Add(beepEnable);
                 Items.Add(chairView);
-                Items.Add(rampView);
-                Items.Add(longHardView);
+                Items.Add(hardDetectView);
+                Items.Add(longDetectView);
                 Items.Add(sipView);
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
@@ -284,8 +284,8 @@ namespace fenteVex.Configuration.Misc
                 SNP.LatchTimeout_ms = Math.Min(65535u, Math.Max(1u, timeout));
                 // Sliders run 0 to 2 seconds; for example, 0.35 becomes 350 ms, and 0 becomes 1 ms
                 // because of the lower bound.
-                SNP.HardDetect_ms = Math.Max(1u, (uint)(rampView.UpperValue * 1000f));
-                SNP.LongDetect_ms = Math.Max(1u, (uint)(longHardView.UpperValue * 1000f));
+                SNP.HardDetect_ms = Math.Max(1u, (uint)(hardDetectView.UpperValue * 1000f));
+                SNP.LongDetect_ms = Math.Max(1u, (uint)(longDetectView.UpperValue * 1000f));
                 // The slider holds a fraction of SNP_Max, so it is scaled back to the
                 // sensor-voltage scale and clamped to the dead band before being stored.
                 snpPortConf.Min = (briveDor.Parameters.SensorVoltage)Math.Min((int)snpPortConf.DeadBandLow, (int)(sipView.LowerValue * briveDor.Parameters.SensorVoltage.SNP_Max));

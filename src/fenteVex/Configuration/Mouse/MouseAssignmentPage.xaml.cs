@@ -126,9 +126,8 @@ namespace fenteVex.Configuration.Mouse
                     Items.Add(cell);
                 }
                 
-                // A cast to Channel? is not null even for an unmatched index, so the row picked
-                // depends on what IndexOfAssignment returns when nothing matches.
-                assignedChannel = (Channel?)tempAssignments.IndexOfAssignment(assignment);
+                // A mouse function on no channel puts the check mark on the descriptor row.
+                assignedChannel = tempAssignments.IndexOfAssignment(assignment);
                 if (assignedChannel.HasValue)
                     SetCellChecked(Items[(int)assignedChannel.Value+1]); // +1 for descriptor cell
 

@@ -92,9 +92,9 @@ namespace fenteVex.Configuration.Mouse
                     Channel? ch = mouseAssignments.IndexOfAssignment((MouseAssignment)i);
                     // Channels are shown 1-based, so channel 0 is displayed as "1".
                     if (ch != null)
-                        Items[(int)i - 1].Detail = string.Format((string)Application.Current.Resources["channel"], 1 + (int)ch, string.Empty);
+                        Items[i - 1].Detail = string.Format((string)Application.Current.Resources["channel"], 1 + (int)ch, string.Empty);
                     else
-                        Items[(int)i - 1].Detail = (string)Application.Current.Resources["assignment_none"];
+                        Items[i - 1].Detail = (string)Application.Current.Resources["assignment_none"];
                 }
             }
         }
