@@ -6,7 +6,7 @@ using Xunit;
 namespace fenteVex.Tests
 {
     /// <summary>
-    /// Jobs 9, 10, 11 and 12: the joystick, sip-and-puff and multi-tap calibrations and the chair
+    /// The joystick, sip-and-puff and multi-tap calibrations and the chair
     /// calibration, on the page's own timing.
     /// </summary>
     public class CalibrationTests

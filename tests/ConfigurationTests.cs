@@ -6,7 +6,7 @@ using Xunit;
 namespace fenteVex.Tests
 {
     /// <summary>
-    /// Jobs 6, 7, 8, 13, 14, 15, 16 and 17: the configuration menu, the channel and mouse
+    /// The configuration menu, the channel and mouse
     /// assignments, the device name, the multi-tap, sip-and-puff and Power Wheels settings and the
     /// factory reset.
     /// </summary>

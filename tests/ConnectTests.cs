@@ -4,7 +4,7 @@ using Xunit;
 namespace fenteVex.Tests
 {
     /// <summary>
-    /// Job 2: connecting a controller, with Bluetooth off at first, and the one log-in prompt.
+    /// Connecting a controller, with Bluetooth off at first, and the one log-in prompt.
     /// </summary>
     public class ConnectTests
     {

@@ -76,7 +76,7 @@ namespace fenteVex.Tests
     }
 
     /// <summary>
-    /// Job 20: briveDorConnection over the Bluetooth port and the simulated controller.
+    /// briveDorConnection over the Bluetooth port and the simulated controller.
     /// </summary>
     public class ConnectionTests
     {

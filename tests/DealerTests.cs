@@ -13,7 +13,7 @@ using Xunit;
 namespace fenteVex.Tests
 {
     /// <summary>
-    /// Jobs 3, 4 and 22: the dealer log-in and log-out, the data set upload, the licence server.
+    /// The dealer log-in and log-out, the data set upload, the licence server.
     /// </summary>
     public class DealerTests
     {

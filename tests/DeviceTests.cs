@@ -15,7 +15,7 @@ using iDrive = briveDor.briveDor;
 namespace fenteVex.Tests
 {
     /// <summary>
-    /// Job 21 (briveDor.Testing.Test), and the briveDor device from briveDorPortWatcher: its JSON, its
+    /// briveDor.Testing.Test, and the briveDor device from briveDorPortWatcher: its JSON, its
     /// factory defaults and the sensor calibrator the calibration pages use.
     /// </summary>
     public class DeviceTests

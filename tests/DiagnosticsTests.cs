@@ -4,7 +4,7 @@ using Xunit;
 namespace fenteVex.Tests
 {
     /// <summary>
-    /// Job 5: the diagnostics page's system values and its chevrons, by chair vector and by polling.
+    /// The diagnostics page's system values and its chevrons, by chair vector and by polling.
     /// </summary>
     public class DiagnosticsTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace fenteVex.Tests
 {
     /// <summary>
-    /// Job 19: briveDorAPI_v2's command frames and its parsing of received bytes into parameter sets.
+    /// briveDorAPI_v2's command frames and its parsing of received bytes into parameter sets.
     /// </summary>
     public class ProtocolTests
     {

@@ -3,7 +3,7 @@ using Xunit;
 namespace fenteVex.Tests
 {
     /// <summary>
-    /// Jobs 1 and 18: the start and the legal page, through MainActivity.
+    /// The start and the legal page, through MainActivity.
     /// </summary>
     public class StartTests
     {
